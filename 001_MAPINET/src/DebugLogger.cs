@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Threading;
 
@@ -22,6 +23,21 @@ namespace MAPI.NET
 		public DebugLogger(string fileName)
 		{
 			this.fileName = fileName;
+		}
+
+		/// <summary>
+		/// Writes an error and its exception to the Application event log, source "DraviVex".
+		/// </summary>
+		public static void LogErrorToEventLog(string message, Exception exception)
+		{
+			try
+			{
+				EventLog.WriteEntry("DraviVex", message + "\r\n" + exception, EventLogEntryType.Error);
+			}
+			catch (Exception)
+			{
+				// Logging must not fail the caller, which is already handling an error.
+			}
 		}
 
 		private StreamWriter streamWriter = null;

@@ -60,9 +60,8 @@ namespace MAPI.NET
 				int l = 20;
 				if( type == MAPIPropertyNameType.MNID_STRING )
 				{
-					// This counts the name in characters, while GetBytes writes two bytes per
-					// character, so the two sizes can differ.
-					l+=name.Length;
+					// The name is stored as UTF-16 with a terminating null, as GetBytes writes it.
+					l+=(name.Length+1)*2;
 					l+=4;
 					if( (l % 4) != 0)
 					{
@@ -79,6 +78,31 @@ namespace MAPI.NET
 			}
 		}
 
+		/// <summary>
+		/// Reads a name block at offset: the GUID, the kind, then an ID or a byte length and
+		/// the UTF-16 name.
+		/// </summary>
+		public MAPIPropertyName(byte[] buffer, int offset)
+		{
+			byte[] g = new byte[16];
+			Array.Copy(buffer, offset, g, 0, 16);
+			guid = new Guid(g);
+			type = (MAPIPropertyNameType)Utils.GetU32(buffer, offset + 16);
+			if( type == MAPIPropertyNameType.MNID_STRING )
+			{
+				int length = Utils.GetU32(buffer, offset + 20);
+				if (length < 0 || length > buffer.Length - offset - 24)
+				{
+					throw new IOException("Invalid MAPI property name length: " + length);
+				}
+				name = Utils.RemoveTerminatingNulls(Encoding.Unicode.GetString(buffer, offset + 24, length));
+			}
+			else
+			{
+				id = Utils.GetU32(buffer, offset + 20);
+			}
+		}
+
 		internal byte[] GetBytes()
 		{
 			MemoryStream stream = new MemoryStream();
@@ -92,28 +116,27 @@ namespace MAPI.NET
 
 			if( type == MAPIPropertyNameType.MNID_STRING )
 			{
-				stream.WriteByte( (byte)(name.Length & 0xFF) );
-				stream.WriteByte( (byte)((name.Length >> 8) & 0xFF) );
-				stream.WriteByte( (byte)((name.Length >> 16) & 0xFF) );
-				stream.WriteByte( (byte)((name.Length >> 24) & 0xFF) );
-				
 				System.Text.Encoding enc = System.Text.Encoding.GetEncoding("UTF-16LE");
-				byte[] t = enc.GetBytes(name);
+				byte[] t = enc.GetBytes(name + "\0");
+				stream.WriteByte( (byte)(t.Length & 0xFF) );
+				stream.WriteByte( (byte)((t.Length >> 8) & 0xFF) );
+				stream.WriteByte( (byte)((t.Length >> 16) & 0xFF) );
+				stream.WriteByte( (byte)((t.Length >> 24) & 0xFF) );
+				
 				stream.Write(t, 0, t.Length);
-				// Pad bytes are chosen from the character count modulo 4, not from the number of
-				// bytes written.
-				if( (name.Length % 4) != 0 )
+				// Pads the name bytes to a 4-byte boundary.
+				if( (t.Length % 4) != 0 )
 				{
-					if ( (4-(name.Length % 4))  == 1 )
+					if ( (4-(t.Length % 4))  == 1 )
 					{	
 						stream.WriteByte( (byte)(0xF6) );
 					}
-					else if ( (4-(name.Length % 4)) == 2 )
+					else if ( (4-(t.Length % 4)) == 2 )
 					{
 						stream.WriteByte( (byte)(0xF6) );
 						stream.WriteByte( (byte)(0x68) );
 					}
-					else if ( (4-(name.Length % 4)) == 3 )
+					else if ( (4-(t.Length % 4)) == 3 )
 					{
 						stream.WriteByte( (byte)(0x08) );
 						stream.WriteByte( (byte)(0x3F) );

@@ -520,8 +520,15 @@ namespace MAPI.NET.Mime
 							// Start of new body part - previous body part is done - parse it
 							if (marker > 0)
 							{
-								// Send body part to another class to parse finish tags
-								byte[] bDat = new byte[counter - marker - enc.GetByteCount("\r\n") * 2];
+								// Send body part to another class to parse finish tags. The line break
+								// before the boundary, and the blank line ToString writes there, are
+								// left out; a part that ends without the blank line keeps its data.
+								int partLength = counter - marker;
+								for (int n = 0; n < 2 && partLength >= 2 && encodedBody[marker + partLength - 2] == '\r' && encodedBody[marker + partLength - 1] == '\n'; n++)
+								{
+									partLength -= 2;
+								}
+								byte[] bDat = new byte[partLength];
 								Array.Copy(encodedBody, marker, bDat, 0, bDat.Length);	
 								BodyPart part = new BodyPart(bDat);
 								part.PartBoundry = boundry;
@@ -655,9 +662,7 @@ namespace MAPI.NET.Mime
 					// Check for additional values on the current line - parameters must be split
 					if (val.IndexOf(";") > 0)
 					{
-						// Splitting on ';' breaks quoted parameter values that contain ';'; quotes
-						// are only removed on continuation lines, not on parameters on the header
-						// line itself.
+						// Splitting on ';' breaks quoted parameter values that contain ';'.
 						string[] strVals = val.Split(';');
 
 						// First value is the actual field value for the name
@@ -672,7 +677,7 @@ namespace MAPI.NET.Mime
 							if (strParamPair.IndexOf("=") > 0)
 							{
 								string paramName = strParamPair.Substring(0, strParamPair.IndexOf("=")).Trim();
-								string paramVal = strParamPair.Substring(strParamPair.IndexOf("=") + 1).Trim();
+								string paramVal = strParamPair.Substring(strParamPair.IndexOf("=") + 1).Trim().Trim('"');
 								mimeFld.Parameters.Add(paramName, paramVal);
 							}
 						}
@@ -1005,6 +1010,8 @@ namespace MAPI.NET.Mime
 
 			// Create full string of all MIME Headers
 			StringWriter wr = new StringWriter();
+			// MIME lines end in CRLF whatever the platform's newline; the parser counts on it.
+			wr.NewLine = "\r\n";
 			for(int i = 0; i < this.fields.Count; i++)
 			{
 				Field f = this.fields[i];

@@ -199,8 +199,8 @@ namespace MAPI.NET.Mime
 						}
 						else if(currentAttribute != null)
 						{
-							// Appends the carried text, not this line, to the last attribute.
-							currentAttribute.Value += currentAttributeValue;
+							// A folded line continues the last attribute's value.
+							currentAttribute.Value += newAttributeValue;
 						}
 						else
 						{

@@ -265,12 +265,8 @@ namespace MAPI.NET.Mime
 						bodyData = tnefMAPIProps.GetPropertyValue(MAPIPropertyID.PR_BODY_CRC); 
 					}
 					
-					if (bodyData != null) 
-					{
-						return System.Text.Encoding.Default.GetString((byte[])bodyData);
-					}
-
-					return null;
+					// PR_BODY holds a string; PR_BODY_CRC, an integer, gives no text.
+					return bodyData as string;
 				}
 
 				if (IsContentType("multipart/*")) 
@@ -429,7 +425,7 @@ namespace MAPI.NET.Mime
 
 					byte[] uncompressedData = MAPI.NET.Utils.GetUncompressedRTFData(System.Text.Encoding.Default.GetBytes(value));
 
-					tnefMAPIProps.SetPropertyValue(MAPIPropertyID.PR_RTF_COMPRESSED, uncompressedData);
+					SetRTFProperty(tnefMAPIProps, uncompressedData);
 
 					SaveTNEFMessage(tnefMsg);
 				}
@@ -450,8 +446,23 @@ namespace MAPI.NET.Mime
 
 					byte[] uncompressedData = MAPI.NET.Utils.GetUncompressedRTFData(System.Text.Encoding.Default.GetBytes(value));
 
-					tnefMAPIProps.SetPropertyValue(MAPIPropertyID.PR_RTF_COMPRESSED, uncompressedData);
+					SetRTFProperty(tnefMAPIProps, uncompressedData);
+
+					SaveTNEFMessage(tnefMsg);
 				}
+			}
+		}
+
+		/// <summary>Sets PR_RTF_COMPRESSED, adding it when the TNEF data has no RTF body yet.</summary>
+		private static void SetRTFProperty(MAPIProperties tnefMAPIProps, byte[] data)
+		{
+			if (tnefMAPIProps.GetProperty(MAPIPropertyID.PR_RTF_COMPRESSED) == null)
+			{
+				tnefMAPIProps.AddProperty(MAPIPropertyID.PR_RTF_COMPRESSED, MAPIPropertyType.PT_BINARY, data);
+			}
+			else
+			{
+				tnefMAPIProps.SetPropertyValue(MAPIPropertyID.PR_RTF_COMPRESSED, data);
 			}
 		}
 
@@ -703,7 +714,11 @@ namespace MAPI.NET.Mime
 			{
 				TNEFMessage tnefMessage = GetTNEFMessage();
 
-				return tnefMessage.AddRelatatedAttachment(url, id, username, password, proxy);
+				object attachment = tnefMessage.AddRelatatedAttachment(url, id, username, password, proxy);
+
+				SaveTNEFMessage(tnefMessage);
+
+				return attachment;
 			}
 		}
 

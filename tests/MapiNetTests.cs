@@ -1,0 +1,298 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Xml;
+using MAPI.NET;
+using MAPI.NET.Mime;
+using MAPI.NET.Mime.ContentEncodings;
+using MAPI.NET.RTF;
+using Xunit;
+
+namespace DraviVex.Tests
+{
+	public class MapiNetTests
+	{
+		internal static string Data(string name)
+		{
+			return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", name);
+		}
+
+		internal static Message Load(string name)
+		{
+			return new Message(File.ReadAllBytes(Data(name)));
+		}
+
+		// The [MS-OXRTFCP] example: "{\rtf1\ansi\ansicpg1252\pard hello world}\r\n" compressed.
+		const string SpecRtf = "2d0000002b0000004c5a4675f1c5c7a703000a007263706731323542320af32068656c090020627705b06c647d0a800fa0";
+
+		[Fact]
+		public void ParsesMimeMessage()
+		{
+			Message msg = Load("sample.eml");
+			Assert.Equal("Quarterly figures", msg.Subject);
+			Assert.Equal("ann@example.com", msg.From.FullAddress);
+			Assert.Equal("Ann Example", msg.From.DisplayName);
+			Assert.Equal(2, msg.To.Count);
+			Assert.Equal("carol@example.net", msg.To[1].FullAddress);
+			Assert.Equal(MessageType.Multipart, msg.MessageType);
+			Assert.Equal(2, msg.BodyParts.Count);
+			Assert.Equal(2, msg.BodyParts[0].BodyParts.Count);
+			// quoted-printable: =3D and the soft line break
+			Assert.Equal("Hello Bob, the total is = 42 and this line is long enough that it was wrapped by a soft break.", msg.TextBody.Trim());
+			// base64
+			Assert.Contains("Hello <b>Bob</b>", msg.HTMLBody);
+		}
+
+		[Fact]
+		public void ChangedMessageIsWrittenAndReadBack()
+		{
+			Message msg = Load("sample.eml");
+			msg.Subject = "Changed subject";
+			msg.To = new AddressList("dave@example.com");
+			msg.TextBody = "New text";
+			msg.HTMLBody = "<p>New <i>html</i> with a long line " + new string('x', 120) + "</p>";
+
+			Message again = new Message(msg.ToString());
+			Assert.Equal("Changed subject", again.Subject);
+			Assert.Equal("dave@example.com", again.To[0].FullAddress);
+			Assert.Equal("New text", again.TextBody.Trim());
+			Assert.Equal(msg.HTMLBody, again.HTMLBody.Trim());
+		}
+
+		[Fact]
+		public void NewMessageHasTextAndHtmlAlternatives()
+		{
+			Message msg = new Message();
+			msg.Subject = "Hi";
+			msg.TextBody = "text";
+			msg.HTMLBody = "<b>html</b>";
+			Message again = new Message(msg.ToString());
+			Assert.Equal("text", again.TextBody.Trim());
+			Assert.Equal("<b>html</b>", again.HTMLBody.Trim());
+		}
+
+		[Fact]
+		public void RelatedPartFromFileIsEmbedded()
+		{
+			Message msg = Load("sample.eml");
+			BodyPart part = (BodyPart)msg.AddRelatedPartOrAttachment(new Uri(Data("logo.gif")).AbsoluteUri, "logo1");
+			Assert.Equal("image/gif", part.ContentType);
+
+			Message again = new Message(msg.ToString());
+			Assert.Equal("multipart/related", again.ContentType);
+			BodyPart related = FindByContentId(again, "<logo1>");
+			Assert.NotNull(related);
+			Assert.Equal(File.ReadAllBytes(Data("logo.gif")), related.Body.ToByteArray());
+			Assert.Contains("Hello <b>Bob</b>", again.HTMLBody);
+		}
+
+		static BodyPart FindByContentId(BodyPart part, string id)
+		{
+			if (part.Fields.ContainsKey("Content-ID") && part.Fields["Content-ID"].Value == id)
+			{
+				return part;
+			}
+			foreach (BodyPart child in part.BodyParts)
+			{
+				BodyPart found = FindByContentId(child, id);
+				if (found != null)
+				{
+					return found;
+				}
+			}
+			return null;
+		}
+
+		[Fact]
+		public void ReadsTnefMessage()
+		{
+			Message msg = Load("tnef.eml");
+			Assert.True(msg.IsTNEFPart);
+			Assert.Equal(MessageType.RTF, msg.MessageType);
+			Assert.Equal("{\\rtf1\\ansi\\ansicpg1252\\pard hello world}\r\n", msg.RTFBody);
+			Assert.Equal("Hello world, plain text.", msg.TextBody);
+			Assert.Null(msg.HTMLBody);
+
+			TNEFMessage tnef = msg.GetTNEFMessage();
+			MAPIProperties props = (MAPIProperties)tnef.GetAttribute(AttributeID.attMAPIProps).Value;
+			Assert.Equal("Quarterly report", props.GetPropertyValue(MAPIPropertyID.PR_SUBJECT));
+			Assert.Equal(true, props.GetPropertyValue(MAPIPropertyID.PR_ALTERNATE_RECIPIENT_ALLOWED));
+			MAPIProperty named = props.GetProperty((MAPIPropertyID)0x8001);
+			Assert.Equal("Category", named.Name.Name);
+			Assert.Equal("Keywords-test", named.Value);
+
+			Assert.Single(tnef.Attachments);
+			Stream raw = ((TNEFAttachment)tnef.Attachments[0]).RawData;
+			Assert.Equal("Figures for the quarter.\r\n", new StreamReader(raw).ReadToEnd());
+		}
+
+		[Fact]
+		public void TnefChangesAreWrittenAndReadBack()
+		{
+			Message msg = Load("tnef.eml");
+			msg.Subject = "Branded report";
+			msg.HTMLBody = "<p>branded</p>";
+			msg.TextBody = "branded text";
+
+			Message again = new Message(msg.ToString());
+			Assert.True(again.IsTNEFPart);
+			Assert.Equal("Branded report", again.Subject);
+			Assert.Equal(MessageType.HTML, again.MessageType);
+			Assert.Equal("<p>branded</p>", again.HTMLBody);
+			Assert.Equal("branded text", again.TextBody);
+			Assert.Null(again.RTFBody);
+			MAPIProperties props = (MAPIProperties)again.GetTNEFMessage().GetAttribute(AttributeID.attMAPIProps).Value;
+			Assert.Equal("Branded report", props.GetPropertyValue(MAPIPropertyID.PR_NORMALIZED_SUBJECT));
+			Assert.Equal("Keywords-test", props.GetPropertyValue((MAPIPropertyID)0x8001));
+			Assert.Single(again.GetTNEFMessage().Attachments);
+		}
+
+		[Fact]
+		public void RtfBodyTurnsPlainMessageIntoTnef()
+		{
+			Message msg = new Message("From: ann@example.com\r\nTo: bob@example.org\r\nSubject: Plain\r\nContent-Type: text/plain\r\n\r\nJust text.\r\n");
+			msg.RTFBody = "{\\rtf1 Rich}";
+
+			Message again = new Message(msg.ToString());
+			Assert.True(again.IsTNEFPart);
+			Assert.Equal("winmail.dat", again.FileName);
+			Assert.Equal(MessageType.RTF, again.MessageType);
+			Assert.Equal("{\\rtf1 Rich}", again.RTFBody);
+		}
+
+		[Fact]
+		public void RelatedFileBecomesTnefAttachment()
+		{
+			Message msg = Load("tnef.eml");
+			msg.AddRelatedPartOrAttachment(new Uri(Data("logo.gif")).AbsoluteUri, "logo1");
+
+			TNEFMessage tnef = new Message(msg.ToString()).GetTNEFMessage();
+			Assert.Equal(2, tnef.Attachments.Count);
+			TNEFAttachment added = (TNEFAttachment)tnef.Attachments[1];
+			MAPIProperties props = (MAPIProperties)added.GetAttribute(AttributeID.attAttachment).Value;
+			Assert.Equal("logo1", props.GetPropertyValue(MAPIPropertyID.PR_ATTACH_CONTENT_ID));
+			Assert.Equal("image/gif", props.GetPropertyValue(MAPIPropertyID.PR_ATTACH_MIME_TAG));
+			MemoryStream copy = new MemoryStream();
+			added.RawData.CopyTo(copy);
+			Assert.Equal(File.ReadAllBytes(Data("logo.gif")), copy.ToArray());
+		}
+
+		[Fact]
+		public void DecompressesSpecExampleAndRejectsBadCrc()
+		{
+			byte[] data = Utils.GetBytesFromHex(SpecRtf, out int discarded);
+			Assert.Equal("{\\rtf1\\ansi\\ansicpg1252\\pard hello world}\r\n", Encoding.ASCII.GetString(Utils.DecompressRTF(data)));
+			data[20] ^= 1;
+			Assert.Throws<IOException>(() => Utils.DecompressRTF(data));
+		}
+
+		[Fact]
+		public void CalendarTextToXmlAndBack()
+		{
+			Message msg = Load("sample.eml");
+			XmlDocument xml = CalendarUtil.GetCalendarXml(msg);
+			XmlElement ev = (XmlElement)xml.DocumentElement.SelectSingleNode("vevent");
+			Assert.Equal("Quarterly review", ev.GetAttribute("SUMMARY"));
+			Assert.Equal("20120514T093000", ev.GetAttribute("DTSTART"));
+			ev.SetAttribute("LOCATION", "Room 7, " + new string('x', 80));
+
+			CalendarUtil.SetCalendarTextFromXml(msg, xml);
+			XmlDocument again = CalendarUtil.GetCalendarXml(new Message(msg.ToString()));
+			XmlElement ev2 = (XmlElement)again.DocumentElement.SelectSingleNode("vevent");
+			Assert.Equal("Room 7, " + new string('x', 80), ev2.GetAttribute("LOCATION"));
+			Assert.Equal("TZID=Europe/Berlin", ev2.SelectSingleNode("DTSTART").InnerText);
+		}
+
+		[Fact]
+		public void ConvertsRtfToHtmlAndHtmlToRtf()
+		{
+			Assert.Contains("hello world", new RTFFromToHTML("{\\rtf1\\ansi\\pard hello world}").HTML);
+
+			RTFFromToHTML conv = new RTFFromToHTML(null);
+			conv.HTML = "<html><head><title>T</title></head><body><p>A <b>bold</b> {x}</p>caf&eacute;<br>end</body></html>";
+			string rtf = conv.RTF;
+			Assert.StartsWith("{\\rtf1", rtf);
+			Assert.Contains("A {\\b bold} \\{x\\}\\par caf\\u233?\\line end", rtf);
+			Assert.DoesNotContain("T", rtf.Replace("\\tab", ""));
+			Assert.Contains("<strong>bold</strong>", new RTFFromToHTML(rtf).HTML);
+		}
+
+		[Fact]
+		public void AddressForms()
+		{
+			Address a = new Address("\"Ann Example\" <SMTP:ann@example.com>");
+			Assert.Equal("Ann Example", a.DisplayName);
+			Assert.Equal("SMTP", a.Type);
+			Assert.Equal("example.com", a.Domain);
+			Assert.Equal("\"Ann Example\" <SMTP:ann@example.com>", a.ToString());
+
+			Address plain = new Address("bob@example.org");
+			Assert.Equal("bob", plain.Username);
+			Assert.Equal("<bob@example.org>", plain.ToString());
+
+			Assert.Equal("", new Address("\"Only a name\"").FullAddress);
+
+			AddressList list = new AddressList("a@x.com, \"B\" <b@y.com>,");
+			Assert.Equal(2, list.Count);
+			Assert.Equal("<a@x.com>,\r\n\t\"B\" <b@y.com>", list.ToString());
+		}
+
+		[Fact]
+		public void QuotedPrintableAndBase64LineRules()
+		{
+			string text = new string('a', 70) + "= \t" + new string('b', 100) + "\r\nnext line";
+			string qp = new QuotedPrintable("text/plain").GetEncodedBody(Encoding.Default.GetBytes(text));
+			foreach (string line in qp.Split(new[] { "\r\n" }, StringSplitOptions.None))
+			{
+				Assert.True(line.Length <= 76, line);
+			}
+			Assert.Equal(text, Encoding.Default.GetString(new QuotedPrintable("text/plain").Decode(Encoding.ASCII.GetBytes(qp))));
+
+			byte[] bin = new byte[200];
+			new Random(1).NextBytes(bin);
+			string b64 = new Base64("image/gif").GetEncodedBody(bin);
+			Assert.All(b64.Split(new[] { "\r\n" }, StringSplitOptions.None), l => Assert.True(l.Length <= 76));
+			Assert.Equal(bin, new Base64("image/gif").Decode(Encoding.ASCII.GetBytes(b64)));
+		}
+
+		[Fact]
+		public void ContentTypePatterns()
+		{
+			Assert.True(Utils.IsContentType("Multipart/Signed; protocol=\"x\"", "*/signed"));
+			Assert.True(Utils.IsContentType("text/html; charset=utf-8", "text/*"));
+			Assert.False(Utils.IsContentType("text/html", "multipart/*"));
+			Assert.Equal("image/png", MIMETypes.GetContentType(".png"));
+			Assert.Equal("application/octet-stream", MIMETypes.GetContentType(".nothing"));
+		}
+
+		[Fact]
+		public void DebugLoggerAppendsLines()
+		{
+			string file = Path.GetTempFileName();
+			DebugLogger logger = new DebugLogger(file);
+			logger.LogToFile("first");
+			logger.LogToFile("second");
+			DebugLogger.LogErrorToEventLog("logged", new Exception("boom"));
+			string[] lines = File.ReadAllLines(file);
+			Assert.Equal(2, lines.Length);
+			Assert.EndsWith(" - second", lines[1]);
+			File.Delete(file);
+		}
+
+		[Fact]
+		public void MatchesRecipientServerByIp()
+		{
+			MailServerCollection ours = new MailServerCollection();
+			ours.Add(new MailServer { Server = "127.0.0.2" });
+			ours.Add(new MailServer { Server = "127.0.0.3" });
+			RecipientServerList recipient = new RecipientServerList();
+			recipient.MXServers.Add(new MailServer { Server = "127.0.0.3" });
+			Assert.Equal(IPAddress.Parse("127.0.0.3"), ours.MatchRecipient(recipient));
+
+			RecipientServerList other = new RecipientServerList();
+			other.MXServers.Add(new MailServer { Server = "127.0.0.9" });
+			Assert.Null(ours.MatchRecipient(other));
+		}
+	}
+}
