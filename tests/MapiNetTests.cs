@@ -120,7 +120,7 @@ namespace DraviVex.Tests
 			Assert.Equal(true, props.GetPropertyValue(MAPIPropertyID.PR_ALTERNATE_RECIPIENT_ALLOWED));
 			MAPIProperty named = props.GetProperty((MAPIPropertyID)0x8001);
 			Assert.Equal("Category", named.Name.Name);
-			Assert.Equal("Keywords-test", named.Value);
+			Assert.Equal(new[] { "Keywords-test", "Second" }, Array.ConvertAll(named.Values, v => (string)v.Value));
 
 			Assert.Single(tnef.Attachments);
 			Stream raw = ((TNEFAttachment)tnef.Attachments[0]).RawData;
@@ -144,7 +144,9 @@ namespace DraviVex.Tests
 			Assert.Null(again.RTFBody);
 			MAPIProperties props = (MAPIProperties)again.GetTNEFMessage().GetAttribute(AttributeID.attMAPIProps).Value;
 			Assert.Equal("Branded report", props.GetPropertyValue(MAPIPropertyID.PR_NORMALIZED_SUBJECT));
-			Assert.Equal("Keywords-test", props.GetPropertyValue((MAPIPropertyID)0x8001));
+			MAPIProperty named = props.GetProperty((MAPIPropertyID)0x8001);
+			Assert.Equal("Category", named.Name.Name);
+			Assert.Equal(new[] { "Keywords-test", "Second" }, Array.ConvertAll(named.Values, v => (string)v.Value));
 			Assert.Single(again.GetTNEFMessage().Attachments);
 		}
 

@@ -54,6 +54,7 @@ namespace MAPI.NET
 				// Bit 0x1000 marks a multi-valued type; it is stripped so the switches below see
 				// the base type.
 				bool isMultipleType = (type & 0x1000) != 0;
+				int multipleFlag = type & 0x1000;
 				type &= ~0x1000;
 
 				switch( type )
@@ -151,7 +152,8 @@ namespace MAPI.NET
 							throw new IOException("Unknown MAPI type: " + type);
 					}
 				}
-				properties[i] = new MAPIProperty((MAPIPropertyType)type, (MAPIPropertyID)id, mapiPropName, values);
+				// The property keeps the multi-valued flag so that GetBytes writes it back.
+				properties[i] = new MAPIProperty((MAPIPropertyType)(type | multipleFlag), (MAPIPropertyID)id, mapiPropName, values);
 			}
 			// Bytes consumed from the starting offset, including the count and all padding.
 			rawLength = offset - oldOffset;
@@ -407,6 +409,12 @@ namespace MAPI.NET
 				{
 					MAPIValue val = prop.Values[j];
 					byte[] valueData = val.GetBytes();
+					// Multi-valued strings and binaries carry each value's own length.
+					if ((prop.Type & MAPIPropertyType.MV_FLAG) != 0 && (val.Value is string || val.Value is byte[]) && val.Type != MAPIPropertyType.PT_CLSID)
+					{
+						int valueLength = (val.Value is string) ? (((string)val.Value).Length + 1) * 2 : ((byte[])val.Value).Length;
+						stream.Write(BitConverter.GetBytes(valueLength), 0, 4);
+					}
 					stream.Write(valueData, 0, valueData.Length );
 				}
 			}
