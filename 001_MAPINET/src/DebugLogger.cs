@@ -26,13 +26,13 @@ namespace MAPI.NET
 		}
 
 		/// <summary>
-		/// Writes an error and its exception to the Application event log, source "DraviVex".
+		/// Writes an error and its exception to the Application event log, source "MAPI.NET".
 		/// </summary>
 		public static void LogErrorToEventLog(string message, Exception exception)
 		{
 			try
 			{
-				EventLog.WriteEntry("DraviVex", message + "\r\n" + exception, EventLogEntryType.Error);
+				EventLog.WriteEntry("MAPI.NET", message + "\r\n" + exception, EventLogEntryType.Error);
 			}
 			catch (Exception)
 			{

@@ -1,4 +1,5 @@
 using System;
+using MAPI.NET;
 using System.Collections;
 using System.IO;
 using System.Net;
@@ -65,7 +66,7 @@ namespace DraviVex.Core
 														MAPI.NET.Mime.BodyPart att = new 
 																MAPI.NET.Mime.BodyPart();
 														att.ContentType = "text/plain";
-														att.ContentTransferEncoding = MAPI.NET.Mime.ContentTransferEncoding.base64;
+														att.ContentTransferEncoding = MAPI.NET.Mime.ContentTransferEncoding.Base64;
 														att.FileName = "OriginalMessage.eml";
 														att.Body.WriteText(originalMessage);
 														
@@ -225,7 +226,7 @@ namespace DraviVex.Core
 																				MAPI.NET.Mime.BodyPart att = new 
 																						MAPI.NET.Mime.BodyPart();
 																				att.ContentType = "text/plain";
-																				att.ContentTransferEncoding = MAPI.NET.Mime.ContentTransferEncoding.base64;
+																				att.ContentTransferEncoding = MAPI.NET.Mime.ContentTransferEncoding.Base64;
 																				att.FileName = "OriginalMessage.eml";
 																				att.Body.WriteText(message.ToString());
 						

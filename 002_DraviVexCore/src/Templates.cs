@@ -1,4 +1,5 @@
 using System;
+using MAPI.NET;
 using System.Xml;
 using System.Xml.Xsl;
 using System.Xml.XPath;

@@ -4,7 +4,6 @@ using System.Net;
 using System.DirectoryServices;
 using System.Text;
 using System.Text.RegularExpressions;
-using DraviVex.Core.UserObjects;
 
 namespace DraviVex.Core.Data
 {

@@ -1,4 +1,5 @@
 using System;
+using MAPI.NET;
 using System.IO;
 using System.Xml;
 using System.Xml.XPath;
@@ -153,6 +154,9 @@ namespace DraviVex.Core.Data
 						stream = filePath.Open(FileMode.Open, FileAccess.Read, FileShare.Read);
 						session = (Session)bf.Deserialize(stream);
 						stream.Close();
+						// Regex is not serializable everywhere, so the keyword expressions are built anew.
+						session.sessionData.keywordsRegex = new Hashtable();
+						KeywordRegex();
 					}
 					catch(Exception e)
 					{
@@ -520,6 +524,8 @@ namespace DraviVex.Core.Data
 							{
 								Session.sessionData.sensyExclusions[exclRow[0].ToString()] = (object[])exclRow[1];
 							}
+
+							SensyExclusionIndex();
 						}
 					}
 					catch(Exception e)
@@ -817,6 +823,8 @@ namespace DraviVex.Core.Data
 		private void ClearAll()
 		{
 			session = new Session();
+			// The data file is cleared too, so the fall-back to it does not bring the data back.
+			Save();
 		}
 
 		private void Timer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
@@ -950,7 +958,7 @@ namespace DraviVex.Core.Data
 		private void SensyExclusionIndex()
 		{
 			Session.sessionData.sensyExclusionList.Clear();
-			foreach(object[] excl in Session.sessionData.sensyExclusions)
+			foreach(object[] excl in Session.sessionData.sensyExclusions.Values)
 			{
 				Session.sessionData.sensyExclusionList.Add(excl[1].ToString().ToLower());
 			}

@@ -79,6 +79,7 @@ namespace DraviVex.Core.Data
 		/// <summary>
 		/// Grouped regular expressions built from keywords
 		/// </summary>
+		[NonSerialized]
 		internal Hashtable		keywordsRegex		= new Hashtable();
 
 		/// <summary>
