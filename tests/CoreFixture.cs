@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
 using System.Threading;
 using DraviVex.Core.Data;
 using Microsoft.Win32;
@@ -18,7 +19,9 @@ namespace DraviVex.Tests
 		public string DataFile { get { return Path.Combine(Folder, "data.xml"); } }
 		public string Records { get { return Path.Combine(Folder, "records.log"); } }
 		public readonly int Port = 18000 + new Random().Next(1000);
-		private Process service;
+		private Process service, slapd;
+		private readonly HttpListener images = new HttpListener();
+		public int ImageRequests;
 
 		public CoreFixture()
 		{
@@ -28,13 +31,18 @@ namespace DraviVex.Tests
 			SetSetting("DataWS", "http://127.0.0.1:" + Port + "/DataTransfer.asmx");
 			SetSetting("DataTimer", 600);
 			SetSetting("DataFilePath", Path.Combine(Folder, "LocalData.dat"));
+			SetSetting("ImageCachePath", Directory.CreateDirectory(Path.Combine(Folder, "cache")).FullName);
+			images.Prefixes.Add("http://127.0.0.1:" + (Port + 1) + "/");
+			images.Start();
+			new Thread(ServeImages) { IsBackground = true }.Start();
 			StartService();
 			LocalData.Current.LoadData();
 		}
 
 		public void ResetData()
 		{
-			File.WriteAllText(DataFile, File.ReadAllText(MapiNetTests.Data("datatransfer.xml")).Replace("$DATA$", new Uri(Folder).AbsoluteUri));
+			File.WriteAllText(DataFile, File.ReadAllText(MapiNetTests.Data("datatransfer.xml")).Replace("$DATA$", new Uri(Folder).AbsoluteUri)
+				.Replace("$HTTP$", "http://127.0.0.1:" + (Port + 1)));
 		}
 
 		/// <summary>Replaces text in the data file the stand-in serves.</summary>
@@ -68,9 +76,57 @@ namespace DraviVex.Tests
 			}
 		}
 
+		private void ServeImages()
+		{
+			byte[] gif = File.ReadAllBytes(MapiNetTests.Data("logo.gif"));
+			while (images.IsListening)
+			{
+				HttpListenerContext context = images.GetContext();
+				Interlocked.Increment(ref ImageRequests);
+				context.Response.ContentType = "image/gif";
+				context.Response.OutputStream.Write(gif, 0, gif.Length);
+				context.Response.Close();
+			}
+		}
+
+		/// <summary>Starts slapd on 127.0.0.1 with one person, and points the ActiveDirectory setting at it.</summary>
+		public void StartLdap()
+		{
+			if (slapd != null)
+				return;
+			string dir = Directory.CreateDirectory(Path.Combine(Folder, "ldap")).FullName;
+			Directory.CreateDirectory(Path.Combine(dir, "db"));
+			File.WriteAllText(Path.Combine(dir, "slapd.conf"), string.Join("\n",
+				"include /etc/ldap/schema/core.schema", "include /etc/ldap/schema/cosine.schema",
+				"include /etc/ldap/schema/inetorgperson.schema", "modulepath /usr/lib/ldap", "moduleload back_mdb",
+				"pidfile " + dir + "/slapd.pid", "database mdb", "suffix \"dc=example,dc=com\"",
+				"rootdn \"cn=admin,dc=example,dc=com\"", "directory " + dir + "/db", ""));
+			File.WriteAllText(Path.Combine(dir, "data.ldif"), string.Join("\n",
+				"dn: dc=example,dc=com", "objectClass: dcObject", "objectClass: organization", "o: Example", "dc: example", "",
+				"dn: cn=Boss,dc=example,dc=com", "objectClass: inetOrgPerson", "cn: Boss", "sn: Boss",
+				"mail: boss@example.com", "title: Chief Executive", ""));
+			Run("slapadd", "-f " + dir + "/slapd.conf -l " + dir + "/data.ldif");
+			int port = Port + 2;
+			slapd = Process.Start(new ProcessStartInfo("slapd", "-d 0 -f " + dir + "/slapd.conf -h ldap://127.0.0.1:" + port + "/") { UseShellExecute = false });
+			for (int i = 0; i < 50 && Run("ldapsearch", "-x -H ldap://127.0.0.1:" + port + " -b dc=example,dc=com -s base") != 0; i++)
+				Thread.Sleep(100);
+			SetSetting("ActiveDirectory", "LDAP://127.0.0.1:" + port + "/dc=example,dc=com");
+		}
+
+		private static int Run(string file, string args)
+		{
+			Process p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+			p.StandardOutput.ReadToEnd();
+			p.WaitForExit();
+			return p.ExitCode;
+		}
+
 		public void Dispose()
 		{
 			StopService();
+			images.Stop();
+			if (slapd != null && !slapd.HasExited)
+				slapd.Kill();
 		}
 	}
 
