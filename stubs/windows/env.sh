@@ -9,7 +9,13 @@ DRAVIVEX_DATA_PORT="${DRAVIVEX_DATA_PORT:-8089}"
 export DRAVIVEX_ROOT DRAVIVEX_RUN DRAVIVEX_DATA_PORT
 mkdir -p "$DRAVIVEX_RUN/registry/LocalMachine/software/dravivex" \
          "$DRAVIVEX_RUN/registry/LocalMachine/software/microsoft/.netframework" \
-         "$DRAVIVEX_RUN/install" "$DRAVIVEX_RUN/imagecache" "$DRAVIVEX_RUN/eventlog" "$DRAVIVEX_RUN/framework"
+         "$DRAVIVEX_RUN/install" "$DRAVIVEX_RUN/imagecache" "$DRAVIVEX_RUN/eventlog" "$DRAVIVEX_RUN/framework/v1.1.4322"
+# The .NET Framework tools that the code starts from InstallRoot\v1.1.4322\ and InstallRoot\.
+for _t in regasm.exe gacutil.exe installutil.exe; do
+  ln -sf "$DRAVIVEX_ROOT/stubs/windows/bin/windows-tool" "$DRAVIVEX_RUN/framework/v1.1.4322/$_t"
+  ln -sf "$DRAVIVEX_ROOT/stubs/windows/bin/windows-tool" "$DRAVIVEX_RUN/framework/$_t"
+done
+unset _t
 
 _dravivex_value() { printf '<value name="%s"\ntype="%s">%s</value>\n' "$1" "$2" "$3"; }
 {
@@ -34,7 +40,7 @@ _dravivex_value() { printf '<value name="%s"\ntype="%s">%s</value>\n' "$1" "$2" 
 } > "$DRAVIVEX_RUN/registry/LocalMachine/software/dravivex/values.xml"
 {
   echo "<values>"
-  _dravivex_value InstallRoot string "$DRAVIVEX_RUN/framework"
+  _dravivex_value InstallRoot string "$DRAVIVEX_RUN/framework/"
   echo "</values>"
 } > "$DRAVIVEX_RUN/registry/LocalMachine/software/microsoft/.netframework/values.xml"
 unset -f _dravivex_value
