@@ -1,4 +1,5 @@
 using System;
+using MAPI.NET;
 using System.Collections;
 using System.ComponentModel;
 using System.Diagnostics;
@@ -174,7 +175,7 @@ namespace DraviVex.Update
 
 								if (!forced)
 								{
-									if (LocalData.SessionSettings.updateSetting == UpdateSettings.NotifyOnInstall)
+									if (LocalData.SessionSettings.updateSetting == UpdateSettings.Notify)
 									{
 										DialogResult result = MessageBox.Show("DraviVex Version Update Required,"
 											+ "\r\nPlease update as soon as possible to avoid DraviVex from failing to function correctly." 
@@ -368,7 +369,7 @@ namespace DraviVex.Update
 								
 									if (!forced)
 									{
-										if (LocalData.SessionSettings.updateSetting != UpdateSettings.AutoInstall)
+										if (LocalData.SessionSettings.updateSetting != UpdateSettings.Automatic)
 										{
 											DialogResult result = MessageBox.Show("DraviVex Version Update Required,"
 												+ "\r\nUpdates have been downloaded and are ready to install." 
