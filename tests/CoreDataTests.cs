@@ -101,6 +101,31 @@ namespace DraviVex.Tests
 		}
 
 		[Fact]
+		public void TimerRefreshesFromTheServiceOrTheDataFile()
+		{
+			System.Reflection.MethodInfo elapsed = typeof(LocalData).GetMethod("Timer_Elapsed", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+			fixture.EditData("<header>Partner</header>", "<header>Partner 2</header>");
+			fixture.EditData("<campaigns changed=\"2012-05-01T00:00:00\">", "<campaigns changed=\"2099-01-01T00:00:00\">");
+			elapsed.Invoke(LocalData.Current, new object[] { null, null });
+			Assert.Equal("Partner 2", ((MessageTemplate)Data.templates["200"]).TextHeader);
+
+			// With DataFileOnly the timer reads the data file that the update saved.
+			CoreFixture.SetSetting("DataFileOnly", "True");
+			LocalData.Current.LoadSettings();
+			try
+			{
+				((MessageTemplate)Data.templates["200"]).TextHeader = "changed in memory";
+				elapsed.Invoke(LocalData.Current, new object[] { null, null });
+				Assert.Equal("Partner 2", ((MessageTemplate)Data.templates["200"]).TextHeader);
+			}
+			finally
+			{
+				CoreFixture.SetSetting("DataFileOnly", "False");
+				LocalData.Current.LoadSettings();
+			}
+		}
+
+		[Fact]
 		public void DeactivatedPortalClearsTheSession()
 		{
 			fixture.EditData("deactivated=\"false\"", "deactivated=\"true\"");
