@@ -2,7 +2,7 @@
 # and HKLM\SOFTWARE\Microsoft\.NETFramework InstallRoot), the event log and the Windows tools.
 # Source it from the checkout: ". stubs/windows/env.sh [run folder]" (default: run/ in the checkout).
 # It writes the settings anew with this checkout's paths and sets MONO_REGISTRY_PATH, MONO_IOMAP,
-# MONO_EVENTLOG_TYPE and PATH (the tool stand-ins in stubs/windows/bin first).
+# MONO_EVENTLOG_TYPE and PATH (the tool stand-ins in stubs/windows/tools first).
 DRAVIVEX_ROOT="$(cd "$(dirname "${BASH_SOURCE[0]}")/../.." && pwd)"
 DRAVIVEX_RUN="$(mkdir -p "${1:-$DRAVIVEX_ROOT/run}" && cd "${1:-$DRAVIVEX_ROOT/run}" && pwd)"
 DRAVIVEX_DATA_PORT="${DRAVIVEX_DATA_PORT:-8089}"
@@ -12,8 +12,8 @@ mkdir -p "$DRAVIVEX_RUN/registry/LocalMachine/software/dravivex" \
          "$DRAVIVEX_RUN/install" "$DRAVIVEX_RUN/imagecache" "$DRAVIVEX_RUN/eventlog" "$DRAVIVEX_RUN/framework/v1.1.4322"
 # The .NET Framework tools that the code starts from InstallRoot\v1.1.4322\ and InstallRoot\.
 for _t in regasm.exe gacutil.exe installutil.exe; do
-  ln -sf "$DRAVIVEX_ROOT/stubs/windows/bin/windows-tool" "$DRAVIVEX_RUN/framework/v1.1.4322/$_t"
-  ln -sf "$DRAVIVEX_ROOT/stubs/windows/bin/windows-tool" "$DRAVIVEX_RUN/framework/$_t"
+  ln -sf "$DRAVIVEX_ROOT/stubs/windows/tools/windows-tool" "$DRAVIVEX_RUN/framework/v1.1.4322/$_t"
+  ln -sf "$DRAVIVEX_ROOT/stubs/windows/tools/windows-tool" "$DRAVIVEX_RUN/framework/$_t"
 done
 unset _t
 
@@ -48,4 +48,4 @@ unset -f _dravivex_value
 export MONO_REGISTRY_PATH="$DRAVIVEX_RUN/registry"
 export MONO_IOMAP=all
 export MONO_EVENTLOG_TYPE="local:$DRAVIVEX_RUN/eventlog"
-case ":$PATH:" in *":$DRAVIVEX_ROOT/stubs/windows/bin:"*) ;; *) export PATH="$DRAVIVEX_ROOT/stubs/windows/bin:$PATH";; esac
+case ":$PATH:" in *":$DRAVIVEX_ROOT/stubs/windows/tools:"*) ;; *) export PATH="$DRAVIVEX_ROOT/stubs/windows/tools:$PATH";; esac
