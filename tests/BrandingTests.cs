@@ -200,6 +200,17 @@ namespace DraviVex.Tests
 		}
 
 		[Fact]
+		public void QuotedOutlookReplyStaysBelowTheTemplate()
+		{
+			Message msg = Mail("ann@example.com", "dave@else.example", "text/html", "<html><body><P>My answer</P>" +
+				"<DIV class=OutlookMessageHeader lang=en-us dir=ltr align=left><HR>From: Dave</DIV><P>Dave's question</P></body></html>");
+			Templates.TransformMessage(msg, log);
+			string html = Branded(msg).HTMLBody;
+			Assert.Contains("<td id=\"ContentCell\"><p>My answer</p></td>", html);
+			Assert.Contains("</table><div class=OutlookMessageHeader lang=en-us dir=ltr align=left><hr>From: Dave</div><p>Dave's question</p>", html);
+		}
+
+		[Fact]
 		public void FormatHtmlWrapsAnHtmlString()
 		{
 			string html = "<html><head><title>T</title></head><body><p>Hi widget</p></body></html>";

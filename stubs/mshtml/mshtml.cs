@@ -86,12 +86,15 @@ namespace mshtml
 		public void close()
 		{
 			document = new HtmlDocument();
+			// Tags are written back in the case they were read in (Outlook writes "<DIV class=...").
+			document.OptionOutputOriginalCase = true;
 			document.LoadHtml(written.ToString());
 			HtmlNode html = document.DocumentNode.SelectSingleNode("//html");
 			if (html == null || html.SelectSingleNode("body") == null)
 			{
 				string content = html == null ? written.ToString() : html.InnerHtml;
 				document = new HtmlDocument();
+				document.OptionOutputOriginalCase = true;
 				document.LoadHtml("<html><head></head><body>" + content + "</body></html>");
 			}
 			foreach (HtmlNode table in new System.Collections.Generic.List<HtmlNode>(document.DocumentNode.Descendants("table")))
