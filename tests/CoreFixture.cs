@@ -127,6 +127,7 @@ namespace DraviVex.Tests
 			images.Stop();
 			if (slapd != null && !slapd.HasExited)
 				slapd.Kill();
+			Directory.Delete(Folder, true);
 		}
 	}
 

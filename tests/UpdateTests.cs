@@ -45,6 +45,14 @@ namespace DraviVex.Tests
 				File.Delete(file);
 			CoreFixture.SetSetting("UpdateHour", 24);
 			fixture.ResetData();
+			try
+			{
+				Directory.Delete(install, true);
+			}
+			catch (IOException)
+			{
+				// An installer the service started may still be writing its log.
+			}
 		}
 
 		/// <summary>A stand-in DraviVex.Core.dll of the given version.</summary>
