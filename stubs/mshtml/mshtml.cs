@@ -28,7 +28,7 @@ namespace mshtml
 		string innerHTML { get; set; }
 		string outerHTML { get; set; }
 		string innerText { get; set; }
-		string id { get; set; }
+		string id { get; }
 		string tagName { get; }
 		IHTMLElement parentElement { get; }
 		object all { get; }
@@ -42,18 +42,17 @@ namespace mshtml
 
 	public interface IHTMLStyle
 	{
-		string width { get; set; }
-		string height { get; set; }
-		string backgroundColor { get; set; }
-		string fontWeight { get; set; }
-		string borderColor { get; set; }
-		string borderStyle { get; set; }
-		string color { get; set; }
+		string width { set; }
+		string height { set; }
+		string backgroundColor { set; }
+		string fontWeight { set; }
+		string borderColor { set; }
+		string borderStyle { set; }
+		string color { set; }
 	}
 
 	public interface IHTMLElementCollection : IEnumerable
 	{
-		int length { get; }
 		object tags(object tagName);
 		object item(object name, object index);
 	}
@@ -211,7 +210,6 @@ namespace mshtml
 		public string id
 		{
 			get { return node.GetAttributeValue("id", null); }
-			set { node.SetAttributeValue("id", value); }
 		}
 
 		public string tagName
@@ -240,12 +238,6 @@ namespace mshtml
 			set { setAttribute("src", value, 0); }
 		}
 
-		private string GetStyle(string name)
-		{
-			Match m = Regex.Match(node.GetAttributeValue("style", ""), @"(^|;)\s*" + name + @"\s*:\s*([^;]*)", RegexOptions.IgnoreCase);
-			return m.Success ? m.Groups[2].Value.Trim() : "";
-		}
-
 		/// <summary>Sets one CSS property of the style attribute; an empty value removes it.</summary>
 		private void SetStyle(string name, string value)
 		{
@@ -258,13 +250,13 @@ namespace mshtml
 				node.SetAttributeValue("style", rest);
 		}
 
-		string IHTMLStyle.width { get { return GetStyle("width"); } set { SetStyle("width", value); } }
-		string IHTMLStyle.height { get { return GetStyle("height"); } set { SetStyle("height", value); } }
-		string IHTMLStyle.backgroundColor { get { return GetStyle("background-color"); } set { SetStyle("background-color", value); } }
-		string IHTMLStyle.fontWeight { get { return GetStyle("font-weight"); } set { SetStyle("font-weight", value); } }
-		string IHTMLStyle.borderColor { get { return GetStyle("border-color"); } set { SetStyle("border-color", value); } }
-		string IHTMLStyle.borderStyle { get { return GetStyle("border-style"); } set { SetStyle("border-style", value); } }
-		string IHTMLStyle.color { get { return GetStyle("color"); } set { SetStyle("color", value); } }
+		string IHTMLStyle.width { set { SetStyle("width", value); } }
+		string IHTMLStyle.height { set { SetStyle("height", value); } }
+		string IHTMLStyle.backgroundColor { set { SetStyle("background-color", value); } }
+		string IHTMLStyle.fontWeight { set { SetStyle("font-weight", value); } }
+		string IHTMLStyle.borderColor { set { SetStyle("border-color", value); } }
+		string IHTMLStyle.borderStyle { set { SetStyle("border-style", value); } }
+		string IHTMLStyle.color { set { SetStyle("color", value); } }
 	}
 
 	public class HTMLIFrameClass : HTMLElementClass
@@ -286,11 +278,6 @@ namespace mshtml
 				if (element != null)
 					elements.Add(element);
 			}
-		}
-
-		public int length
-		{
-			get { return elements.Count; }
 		}
 
 		public object tags(object tagName)
