@@ -63,6 +63,16 @@ namespace DraviVex.Tests
 		}
 
 		[Fact]
+		public void LastFirstRecipientAndAttachmentsAreKept()
+		{
+			Message result = Categorize(Msg(MapiNetTests.AttachmentMail, "/o=Example/cn=Ann", To("bob@bakery.example"), To("carl@coffee.example")));
+			Assert.Contains("<td>Campaign 100</td>", result.HTMLBody);
+			Assert.Equal(2, result.To.Count);
+			Assert.Equal("Baker, Bob", result.To[0].DisplayName);
+			Assert.Equal("Notes text", MapiNetTests.Attachment(result, "notes.txt"));
+		}
+
+		[Fact]
 		public void MailWithTheHeaderIsRestoredNotBranded()
 		{
 			string mail = "DraviVex: 3.0\r\nDraviVexTo: bob@example.org, carol@example.net\r\nDraviVexCC: dan@example.net\r\n" + SampleMail;

@@ -26,6 +26,25 @@ namespace DraviVex.Tests
 		// The [MS-OXRTFCP] example: "{\rtf1\ansi\ansicpg1252\pard hello world}\r\n" compressed.
 		const string SpecRtf = "2d0000002b0000004c5a4675f1c5c7a703000a007263706731323542320af32068656c090020627705b06c647d0a800fa0";
 
+		// A "Last, First" recipient, a text/html body and a text and an HTML attachment.
+		internal const string AttachmentMail = "From: ann@example.com\r\nTo: \"Baker, Bob\" <bob@bakery.example>, carl@coffee.example\r\nSubject: Notes\r\n" +
+			"Content-Type: multipart/mixed; boundary=\"m\"\r\n\r\n--m\r\nContent-Type: multipart/alternative; boundary=\"a\"\r\n\r\n" +
+			"--a\r\nContent-Type: text/plain\r\n\r\nBody text\r\n--a\r\nContent-Type: text/html\r\n\r\n<p>Body html</p>\r\n--a--\r\n" +
+			"--m\r\nContent-Type: text/plain\r\nContent-Disposition: attachment; filename=\"notes.txt\"\r\n\r\nNotes text\r\n" +
+			"--m\r\nContent-Type: text/html\r\nContent-Disposition: attachment; filename=\"notes.html\"\r\n\r\n<p>Notes html</p>\r\n--m--\r\n";
+
+		internal static string Attachment(Message msg, string fileName)
+		{
+			foreach (BodyPart part in msg.BodyParts)
+			{
+				if (part.FileName == fileName)
+				{
+					return part.Body.ReadTextToEnd().Trim();
+				}
+			}
+			return null;
+		}
+
 		[Fact]
 		public void ParsesMimeMessage()
 		{
@@ -70,6 +89,32 @@ namespace DraviVex.Tests
 			Message again = new Message(msg.ToString());
 			Assert.Equal("text", again.TextBody.Trim());
 			Assert.Equal("<b>html</b>", again.HTMLBody.Trim());
+		}
+
+		[Fact]
+		public void AttachmentsAreNotTakenForTheBody()
+		{
+			Message msg = new Message(AttachmentMail);
+			Assert.Equal("Body text", msg.TextBody.Trim());
+			Assert.Equal("<p>Body html</p>", msg.HTMLBody.Trim());
+			msg.TextBody = "New text";
+			msg.HTMLBody = "<p>New html</p>";
+
+			Message again = new Message(msg.ToString());
+			Assert.Equal("New text", again.TextBody.Trim());
+			Assert.Equal("<p>New html</p>", again.HTMLBody.Trim());
+			Assert.Equal("Notes text", Attachment(again, "notes.txt"));
+			Assert.Equal("<p>Notes html</p>", Attachment(again, "notes.html"));
+		}
+
+		[Fact]
+		public void HtmlBodyOnPlainTextMessageIsKept()
+		{
+			Message msg = new Message("From: ann@example.com\r\nTo: bob@example.org\r\nSubject: Plain\r\nContent-Type: text/plain\r\n\r\nJust text.\r\n");
+			msg.HTMLBody = "<p>Branded</p>";
+			Message again = new Message(msg.ToString());
+			Assert.Equal("<p>Branded</p>", again.HTMLBody.Trim());
+			Assert.Equal("Just text.", again.TextBody.Trim());
 		}
 
 		[Fact]
@@ -161,6 +206,10 @@ namespace DraviVex.Tests
 			Assert.Equal("winmail.dat", again.FileName);
 			Assert.Equal(MessageType.RTF, again.MessageType);
 			Assert.Equal("{\\rtf1 Rich}", again.RTFBody);
+
+			// The TNEF data has no plain body yet: setting one adds it.
+			again.TextBody = "Plain again";
+			Assert.Equal("Plain again", new Message(again.ToString()).TextBody);
 		}
 
 		[Fact]
@@ -207,6 +256,16 @@ namespace DraviVex.Tests
 		}
 
 		[Fact]
+		public void CalendarParametersAndRepeatedLinesComeBack()
+		{
+			string vevent = "DTSTART;TZID=Europe/Paris:20120514T093000\nORGANIZER;CN=Ann:mailto:ann@example.com\n" +
+				"ATTENDEE;CN=Bob:mailto:bob@example.org\nATTENDEE;CN=Carl:mailto:carl@example.net\n";
+			Message msg = new Message("Content-Type: text/calendar\r\n\r\nBEGIN:VCALENDAR\r\nBEGIN:VEVENT\r\n" + vevent.Replace("\n", "\r\n") + "END:VEVENT\r\nEND:VCALENDAR\r\n");
+			string text = CalendarUtil.GetCalendarTextFromXml(CalendarUtil.GetCalendarXml(msg));
+			Assert.Contains("BEGIN:VEVENT\n" + vevent + "END:VEVENT", text.Replace("\r", ""));
+		}
+
+		[Fact]
 		public void ConvertsRtfToHtmlAndHtmlToRtf()
 		{
 			Assert.Contains("hello world", new RTFFromToHTML("{\\rtf1\\ansi\\pard hello world}").HTML);
@@ -238,18 +297,23 @@ namespace DraviVex.Tests
 			AddressList list = new AddressList("a@x.com, \"B\" <b@y.com>,");
 			Assert.Equal(2, list.Count);
 			Assert.Equal("<a@x.com>,\r\n\t\"B\" <b@y.com>", list.ToString());
+
+			AddressList names = new AddressList("\"Baker, Bob\" <bob@bakery.example>, carl@coffee.example");
+			Assert.Equal(2, names.Count);
+			Assert.Equal("Baker, Bob", names[0].DisplayName);
 		}
 
 		[Fact]
 		public void QuotedPrintableAndBase64LineRules()
 		{
-			string text = new string('a', 70) + "= \t" + new string('b', 100) + "\r\nnext line";
+			string text = new string('a', 70) + "= \t" + new string('b', 100) + "\r\nnext line \u20ac \u201cquoted\u201d";
 			string qp = new QuotedPrintable("text/plain").GetEncodedBody(Encoding.Default.GetBytes(text));
 			foreach (string line in qp.Split(new[] { "\r\n" }, StringSplitOptions.None))
 			{
 				Assert.True(line.Length <= 76, line);
 			}
 			Assert.Equal(text, Encoding.Default.GetString(new QuotedPrintable("text/plain").Decode(Encoding.ASCII.GetBytes(qp))));
+			Assert.Equal("", new Message("Content-Type: text/plain\r\nContent-Transfer-Encoding: quoted-printable\r\n\r\n\r\n").TextBody);
 
 			byte[] bin = new byte[200];
 			new Random(1).NextBytes(bin);

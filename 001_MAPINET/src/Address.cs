@@ -249,9 +249,9 @@ namespace MAPI.NET
 		public AddressList(string addressField)
 		{
 			addressList=new System.Collections.ArrayList();
-			// Blank pieces, such as from a trailing comma, are skipped; every other piece is
-			// parsed on its own.
-			foreach(string ad in addressField.Split(','))
+			// Split at commas outside quotes and angle brackets. Blank pieces, such as from a
+			// trailing comma, are skipped; every other piece is parsed on its own.
+			foreach(string ad in Regex.Split(addressField, ",(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)(?![^<]*>)"))
 			{
 				if(ad.Trim()!="")
 				{

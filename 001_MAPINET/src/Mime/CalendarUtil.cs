@@ -181,21 +181,13 @@ namespace MAPI.NET.Mime
 							// match only when no text was carried over.
 							string attName = newAttributeValue.Substring(0, currentLine.IndexOf(":"));
 							string attValue = newAttributeValue.Substring(currentLine.IndexOf(":") + 1);
+							string parameter = null;
 							if(attName.IndexOf(";") > 0)
 							{
-								string parameter = attName.Substring( attName.IndexOf(";") + 1);
+								parameter = attName.Substring( attName.IndexOf(";") + 1);
 								attName = attName.Substring( 0, attName.IndexOf(";"));
-								currentElement.SetAttribute(attName, attValue);
-								XmlElement newElement = xml.CreateElement(attName);
-								newElement.InnerText = parameter;
-								currentElement.AppendChild(newElement);
-								currentAttribute = currentElement.Attributes[ attName ];
 							}
-							else
-							{
-								currentElement.SetAttribute(attName, attValue);
-								currentAttribute = currentElement.Attributes[ attName ];
-							}
+							currentAttribute = SetProperty(currentElement, attName, parameter, attValue);
 						}
 						else if(currentAttribute != null)
 						{
@@ -216,34 +208,19 @@ namespace MAPI.NET.Mime
 						// value "2020".
 						string attName = currentLine.Substring(0, currentLine.IndexOf(":"));
 						string attValue = currentLine.Substring(currentLine.IndexOf(":") + 1);
+						string parameter = null;
 						if(attName.IndexOf(";") > 0)
 						{
 							// Refine the attribute, 
-							string parameter = attName.Substring( attName.IndexOf(";") + 1);
+							parameter = attName.Substring( attName.IndexOf(";") + 1);
 							// For "DTSTART;TZID=X" the parameter is "TZID=X" and the attribute
 							// name is "DTSTART". Only the text up to the first semicolon names the
 							// attribute.
 							attName = attName.Substring( 0, attName.IndexOf(";"));
-							
-							// Store the value
-							currentElement.SetAttribute(attName, attValue);
-
-							// Store the parameter.
-							XmlElement newElement = xml.CreateElement(attName);
-							newElement.InnerText = parameter;
-							// Marks the parameter child so WriteElement skips it as a nested
-							// component and only joins it back into its property line.
-							newElement.SetAttribute("PARAM", "true");
-							currentElement.AppendChild(newElement);
-
-							// Make this the new current attribute.
-							currentAttribute = currentElement.Attributes[ attName ];
 						}
-						else
-						{
-							currentElement.SetAttribute(attName, attValue);
-							currentAttribute = currentElement.Attributes[ attName ];
-						}
+
+						// Store the value and the parameter, and make this the new current attribute.
+						currentAttribute = SetProperty(currentElement, attName, parameter, attValue);
 					}
 					else // This is possibly the last enclosing attribute value text part.
 					{
@@ -263,6 +240,33 @@ namespace MAPI.NET.Mime
 			}
 		}
 		#endregion
+
+		/// <summary>
+		/// Stores a property line. The first line of a name becomes an attribute, and its parameter
+		/// a child element marked PARAM. A repeated name (ATTENDEE, ATTENDEE) becomes a PARAM
+		/// child holding its own parameter and, in VALUE, its value. Returns the attribute holding
+		/// the value, which folded lines continue.
+		/// </summary>
+		private static XmlAttribute SetProperty(XmlElement element, string attName, string parameter, string attValue)
+		{
+			bool repeated = element.HasAttribute(attName);
+			if(parameter != null || repeated)
+			{
+				// Marks the parameter child so WriteElement skips it as a nested component and
+				// only joins it back into its property line.
+				XmlElement newElement = element.OwnerDocument.CreateElement(attName);
+				newElement.InnerText = parameter ?? "";
+				newElement.SetAttribute("PARAM", "true");
+				element.AppendChild(newElement);
+				if(repeated)
+				{
+					newElement.SetAttribute("VALUE", attValue);
+					return newElement.Attributes["VALUE"];
+				}
+			}
+			element.SetAttribute(attName, attValue);
+			return element.Attributes[ attName ];
+		}
 
 		#region Method - SetCalendarTextFromXml
 		public static void SetCalendarTextFromXml(BodyPart calPart, XmlDocument calendarXml)
@@ -296,20 +300,13 @@ namespace MAPI.NET.Mime
 		private static void WriteElement(XmlElement element, ref StringWriter writer)
 		{
 			//********************************
-			// Don't parse param elements.
-			if(element.GetAttribute("PARAM") == "true")
-			{
-				return;
-			}
-
-			//********************************
 			// begin each element with associated name/value (or parameter)
 			foreach(XmlAttribute attribute in element.Attributes)
 			{
 				string attName = attribute.Name;
 				// Looks for a child element named after the attribute. If one exists, its text is
 				// the parameter and is written back as NAME;param:value.
-				XmlElement paramElement = (XmlElement)element.SelectSingleNode( attName );
+				XmlElement paramElement = (XmlElement)element.SelectSingleNode( attName + "[not(@VALUE)]" );
 				if(paramElement != null)
 				{
 					writer.WriteLine( attribute.Name + ";" + paramElement.InnerText  + ":" + attribute.Value );
@@ -318,13 +315,20 @@ namespace MAPI.NET.Mime
 				{
 					writer.WriteLine( attribute.Name + ":" + attribute.Value );
 				}
+
+				// Each repeated line of the same name follows, with its own parameter.
+				foreach(XmlElement repeated in element.SelectNodes( attName + "[@VALUE]" ))
+				{
+					writer.WriteLine( attribute.Name + (repeated.InnerText != "" ? ";" + repeated.InnerText : "") + ":" + repeated.GetAttribute("VALUE") );
+				}
 			}
 
 			//********************************
 			// Now go through each of the children.
 			foreach(XmlNode childNode in element.ChildNodes)
 			{
-				if(childNode is XmlElement)
+				// Don't parse param elements.
+				if(childNode is XmlElement && ((XmlElement)childNode).GetAttribute("PARAM") != "true")
 				{
 					writer.WriteLine("BEGIN:" + childNode.Name.ToUpper() );
 					WriteElement( (XmlElement)childNode, ref writer );

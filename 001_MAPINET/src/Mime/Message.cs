@@ -141,7 +141,7 @@ namespace MAPI.NET.Mime
 					{
 						foreach(BodyPart child in current.BodyParts) 
 						{
-							if (child.IsContentType("text/html")) 
+							if (child.IsContentType("text/html") && !IsAttachment(child)) 
 							{
 								return child.Body.ReadTextToEnd();
 							}
@@ -195,6 +195,12 @@ namespace MAPI.NET.Mime
 						return;
 				}
 
+				// A plain text message is made multipart first, so it can carry the HTML part.
+				if (IsContentType("text/plain")) 
+				{
+					ToMultipartMessage();
+				}
+
 				if (IsContentType("multipart/*")) 
 				{
 					bool replaced = false;
@@ -208,7 +214,7 @@ namespace MAPI.NET.Mime
 					{
 						foreach (BodyPart child in current.BodyParts) 
 						{
-							if (child.IsContentType("text/html")) 
+							if (child.IsContentType("text/html") && !IsAttachment(child)) 
 							{
 								replaced = true;
 								// The transfer encoding is set ahead of the write on each matched
@@ -277,7 +283,7 @@ namespace MAPI.NET.Mime
 					{
 						foreach(BodyPart child in current.BodyParts) 
 						{
-							if (child.IsContentType("text/plain")) 
+							if (child.IsContentType("text/plain") && !IsAttachment(child)) 
 							{
 								return child.Body.ReadTextToEnd();
 							}
@@ -302,7 +308,7 @@ namespace MAPI.NET.Mime
 				{
 					MAPIProperties tnefMAPIProps = (MAPIProperties)GetTNEFMessage().GetAttribute(AttributeID.attMAPIProps).Value;
 
-					tnefMAPIProps.SetPropertyValue(MAPIPropertyID.PR_BODY, System.Text.Encoding.Default.GetBytes(value));
+					SetBodyProperty(tnefMAPIProps, MAPIPropertyID.PR_BODY, MAPIPropertyType.PT_STRING, System.Text.Encoding.Default.GetBytes(value));
 
 					SaveTNEFMessage(tnefMsg);
 
@@ -319,7 +325,7 @@ namespace MAPI.NET.Mime
 					{
 						foreach (BodyPart child in current.BodyParts) 
 						{
-							if (child.IsContentType("text/plain")) 
+							if (child.IsContentType("text/plain") && !IsAttachment(child)) 
 							{
 								replaced = true;
 								// Plain parts found here are switched to 7-bit before writing,
@@ -425,7 +431,7 @@ namespace MAPI.NET.Mime
 
 					byte[] uncompressedData = MAPI.NET.Utils.GetUncompressedRTFData(System.Text.Encoding.Default.GetBytes(value));
 
-					SetRTFProperty(tnefMAPIProps, uncompressedData);
+					SetBodyProperty(tnefMAPIProps, MAPIPropertyID.PR_RTF_COMPRESSED, MAPIPropertyType.PT_BINARY, uncompressedData);
 
 					SaveTNEFMessage(tnefMsg);
 				}
@@ -446,24 +452,30 @@ namespace MAPI.NET.Mime
 
 					byte[] uncompressedData = MAPI.NET.Utils.GetUncompressedRTFData(System.Text.Encoding.Default.GetBytes(value));
 
-					SetRTFProperty(tnefMAPIProps, uncompressedData);
+					SetBodyProperty(tnefMAPIProps, MAPIPropertyID.PR_RTF_COMPRESSED, MAPIPropertyType.PT_BINARY, uncompressedData);
 
 					SaveTNEFMessage(tnefMsg);
 				}
 			}
 		}
 
-		/// <summary>Sets PR_RTF_COMPRESSED, adding it when the TNEF data has no RTF body yet.</summary>
-		private static void SetRTFProperty(MAPIProperties tnefMAPIProps, byte[] data)
+		/// <summary>Sets a body property, adding it when the TNEF data has none yet.</summary>
+		private static void SetBodyProperty(MAPIProperties tnefMAPIProps, MAPIPropertyID id, MAPIPropertyType type, byte[] data)
 		{
-			if (tnefMAPIProps.GetProperty(MAPIPropertyID.PR_RTF_COMPRESSED) == null)
+			if (tnefMAPIProps.GetProperty(id) == null)
 			{
-				tnefMAPIProps.AddProperty(MAPIPropertyID.PR_RTF_COMPRESSED, MAPIPropertyType.PT_BINARY, data);
+				tnefMAPIProps.AddProperty(id, type, data);
 			}
 			else
 			{
-				tnefMAPIProps.SetPropertyValue(MAPIPropertyID.PR_RTF_COMPRESSED, data);
+				tnefMAPIProps.SetPropertyValue(id, data);
 			}
+		}
+
+		/// <summary>True for a part sent as an attachment (Content-Disposition: attachment), which is no body.</summary>
+		private static bool IsAttachment(BodyPart part)
+		{
+			return part.Fields.ContainsKey("Content-Disposition") && string.Compare(part.Fields["Content-Disposition"].Value, "attachment", true) == 0;
 		}
 
 		#endregion

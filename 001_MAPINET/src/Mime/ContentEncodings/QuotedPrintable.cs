@@ -112,9 +112,11 @@ namespace MAPI.NET.Mime.ContentEncodings
 				}
 			}
 
-			// Remove "\r\n" at the end of the buffer before returning
-			arry.RemoveAt(arry.Count - 1);
-			arry.RemoveAt(arry.Count - 1);
+			// Remove the "\r\n" added after the last line, where there is one
+			if (arry.Count >= 2 && (byte)arry[arry.Count - 2] == 13 && (byte)arry[arry.Count - 1] == 10)
+			{
+				arry.RemoveRange(arry.Count - 2, 2);
+			}
 			return (byte[])arry.ToArray(typeof(byte));
 		}
 
@@ -196,8 +198,11 @@ namespace MAPI.NET.Mime.ContentEncodings
 					}
 					else
 					{
-						// Encode as quoted printable
-						encodedData += string.Format("={0}", ((int)c2).ToString("X2")); // x represents "HEX ALPHA", 2 is number of values for each char. Single char would display 'x0' instead of '00'
+						// Encode as quoted printable, one =XX per byte of the character in the default code page
+						foreach (byte b in Encoding.Default.GetBytes(c2.ToString()))
+						{
+							encodedData += string.Format("={0}", b.ToString("X2")); // x represents "HEX ALPHA", 2 is number of values for each char. Single char would display 'x0' instead of '00'
+						}
 					}
 				}
 			}
