@@ -73,6 +73,19 @@ namespace DraviVex.Tests
 		}
 
 		[Fact]
+		public void Latin1MailKeepsItsBytes()
+		{
+			string mail = "From: ann@example.com\r\nTo: dave@else.example\r\nSubject: Menu\r\nContent-Type: multipart/alternative; boundary=\"a\"\r\n\r\n" +
+				"--a\r\nContent-Type: text/plain; charset=\"iso-8859-1\"\r\nContent-Transfer-Encoding: quoted-printable\r\n\r\nCaf=E9\r\n" +
+				"--a\r\nContent-Type: text/html; charset=\"iso-8859-1\"\r\nContent-Transfer-Encoding: quoted-printable\r\n\r\n<p>Caf=E9</p>\r\n--a--\r\n";
+			MailMsg msg = Msg(mail, "/o=Example/cn=Ann", To("dave@else.example"));
+			Message result = Categorize(msg);
+			Assert.Contains("Caf\u00e9", result.TextBody);
+			// The branded HTML writes it as an entity (HTMLEncoding).
+			Assert.Contains("Caf&#233;", result.HTMLBody);
+		}
+
+		[Fact]
 		public void MailWithTheHeaderIsRestoredNotBranded()
 		{
 			string mail = "DraviVex: 3.0\r\nDraviVexTo: bob@example.org, carol@example.net\r\nDraviVexCC: dan@example.net\r\n" + SampleMail;
