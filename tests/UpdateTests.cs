@@ -171,6 +171,17 @@ namespace DraviVex.Tests
 		}
 
 		[Fact]
+		public void InstallerTakesTheLaterPackageOfTheDay()
+		{
+			MakeCore(Directory.CreateDirectory(Path.Combine(install, "Updates", "01Jan20201130")).FullName, "1.5.0.0");
+			MakeCore(Directory.CreateDirectory(Path.Combine(install, "Updates", "01Jan20202207")).FullName, "2.0.0.0");
+			Process installer = Process.Start(new ProcessStartInfo("mono", "DraviVex.Update.Install.exe") { WorkingDirectory = install, UseShellExecute = false, RedirectStandardOutput = true });
+			installer.StandardOutput.ReadToEnd();
+			installer.WaitForExit();
+			Assert.Equal(new Version(2, 0, 0, 0), AssemblyName.GetAssemblyName(Path.Combine(install, "DraviVex.Core.dll")).Version);
+		}
+
+		[Fact]
 		public void InstallerRefusesAnOlderCore()
 		{
 			string package = Directory.CreateDirectory(Path.Combine(install, "Updates", "01Jan20200100")).FullName;

@@ -199,7 +199,7 @@ namespace DraviVex.Update
 								
 								if (!doNotUpdate)
 								{
-									string baseLoc = LocalData.SessionSettings.installPath + @"\Updates\" + DateTime.Now.ToString("ddMMMyyyyhhmm");
+									string baseLoc = LocalData.SessionSettings.installPath + @"\Updates\" + DateTime.Now.ToString("ddMMMyyyyHHmm");
 									logger.LogToFile("------------ GET CONFIG ------------");
 									this.GetFile(dataConnection, "UpdateConfig.xml", baseLoc + @"\UpdateConfig.xml");
 

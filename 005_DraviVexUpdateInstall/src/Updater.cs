@@ -41,7 +41,7 @@ namespace DraviVex.Update.Install
 					foreach(DirectoryInfo packageFolder in packages)
 					{	
 						string dirName = packageFolder.Name;
-						DateTime updateDate = DateTime.ParseExact(dirName, "ddMMMyyyyhhmm", null);
+						DateTime updateDate = DateTime.ParseExact(dirName, "ddMMMyyyyHHmm", null);
 						if(updateDate>lastPackageDate)
 						{
 							lastPackageDate = updateDate;
