@@ -33,6 +33,8 @@ namespace DraviVex.Tests
 			"--m\r\nContent-Type: text/plain\r\nContent-Disposition: attachment; filename=\"notes.txt\"\r\n\r\nNotes text\r\n" +
 			"--m\r\nContent-Type: text/html\r\nContent-Disposition: attachment; filename=\"notes.html\"\r\n\r\n<p>Notes html</p>\r\n--m--\r\n";
 
+		const string PlainMail = "From: ann@example.com\r\nTo: bob@example.org\r\nSubject: Plain\r\nContent-Type: text/plain\r\n\r\nJust text.\r\n";
+
 		internal static string Attachment(Message msg, string fileName)
 		{
 			foreach (BodyPart part in msg.BodyParts)
@@ -110,7 +112,7 @@ namespace DraviVex.Tests
 		[Fact]
 		public void HtmlBodyOnPlainTextMessageIsKept()
 		{
-			Message msg = new Message("From: ann@example.com\r\nTo: bob@example.org\r\nSubject: Plain\r\nContent-Type: text/plain\r\n\r\nJust text.\r\n");
+			Message msg = new Message(PlainMail);
 			msg.HTMLBody = "<p>Branded</p>";
 			Message again = new Message(msg.ToString());
 			Assert.Equal("<p>Branded</p>", again.HTMLBody.Trim());
@@ -198,7 +200,7 @@ namespace DraviVex.Tests
 		[Fact]
 		public void RtfBodyTurnsPlainMessageIntoTnef()
 		{
-			Message msg = new Message("From: ann@example.com\r\nTo: bob@example.org\r\nSubject: Plain\r\nContent-Type: text/plain\r\n\r\nJust text.\r\n");
+			Message msg = new Message(PlainMail);
 			msg.RTFBody = "{\\rtf1 Rich}";
 
 			Message again = new Message(msg.ToString());
