@@ -218,6 +218,7 @@ namespace DraviVex.Tests
 			Assert.Contains("<td>Campaign 100</td>", html);
 			Assert.Contains("<td id=\"ContentCell\"><p>Hi widget</p></td>", html);
 			Assert.Contains("istemplatized=\"1\"", html);
+			Assert.Contains("<head><title>T</title></head>", html);
 		}
 
 		static List<BodyPart> Related(Message msg)

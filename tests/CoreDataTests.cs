@@ -36,7 +36,21 @@ namespace DraviVex.Tests
 			Assert.Equal(600, LocalData.SessionSettings.dataTimer);
 			Assert.Equal("3.0 [Core v1.0.0.0]", LocalData.SessionSettings.version);
 			CoreFixture.SetSetting("StripHTML", "False");
-			LocalData.Current.LoadSettings();
+
+			// Without a DataFilePath the data file lies in the data folder.
+			string dataFile = LocalData.SessionSettings.dataFilePath;
+			using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\DraviVex", true))
+				key.DeleteValue("DataFilePath");
+			try
+			{
+				new LocalData();
+				Assert.Equal(Environment.SystemDirectory + @"\DraviVex\Data\LocalData.dat", LocalData.SessionSettings.dataFilePath);
+			}
+			finally
+			{
+				CoreFixture.SetSetting("DataFilePath", dataFile);
+				LocalData.Current.LoadSettings();
+			}
 		}
 
 		[Fact]
@@ -108,6 +122,7 @@ namespace DraviVex.Tests
 			fixture.EditData("<campaigns changed=\"2012-05-01T00:00:00\">", "<campaigns changed=\"2099-01-01T00:00:00\">");
 			elapsed.Invoke(LocalData.Current, new object[] { null, null });
 			Assert.Equal("Partner 2", ((MessageTemplate)Data.templates["200"]).TextHeader);
+			Assert.Equal("100", Data.fromList["example.com"]);
 
 			// With DataFileOnly the timer reads the data file that the update saved.
 			CoreFixture.SetSetting("DataFileOnly", "True");
@@ -123,6 +138,39 @@ namespace DraviVex.Tests
 				CoreFixture.SetSetting("DataFileOnly", "False");
 				LocalData.Current.LoadSettings();
 			}
+		}
+
+		[Fact]
+		public void TimerRunsAgainAfterAFailedRefresh()
+		{
+			System.Reflection.MethodInfo elapsed = typeof(LocalData).GetMethod("Timer_Elapsed", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+			// The service is down and the event log, where the refresh reports that, cannot be written.
+			string eventLog = Path.Combine(Environment.GetEnvironmentVariable("MONO_EVENTLOG_TYPE").Substring("local:".Length), "DraviVex");
+			Directory.Move(Directory.CreateDirectory(eventLog).FullName, eventLog + ".off");
+			File.WriteAllText(eventLog, "");
+			fixture.StopService();
+			try
+			{
+				Assert.ThrowsAny<Exception>(() => elapsed.Invoke(LocalData.Current, new object[] { null, null }));
+				Assert.False(LocalData.Current.Loading);
+			}
+			finally
+			{
+				File.Delete(eventLog);
+				Directory.Move(eventLog + ".off", eventLog);
+				fixture.StartService();
+			}
+		}
+
+		[Fact]
+		public void PatternCharactersInKeywordsAndPhrasesMatchThemselves()
+		{
+			fixture.EditData("word=\"gadget\"", "word=\"gad[get\"");
+			fixture.EditData("text=\"top secret\"", "text=\"top+secret\"");
+			LocalData.Current.LoadData();
+			Assert.Equal("<p>A <a href=\"http://www.example.com/gadget\">gad[get</a></p>", DataUtil.KeywordReplace("<p>A gad[get</p>", "C1"));
+			Assert.True(DataUtil.ContainsSensyWords("a top+secret plan"));
+			Assert.False(DataUtil.ContainsSensyWords("a toppsecret plan"));
 		}
 
 		[Fact]

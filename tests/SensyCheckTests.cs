@@ -32,7 +32,8 @@ namespace DraviVex.Tests
 		[Fact]
 		public void SensitivePhraseStartsTheApproval()
 		{
-			string log = Check("ann@example.com", "dave@else.example, ceo@example.com", "This is top  secret.");
+			// A mark that is not this run's own is no pass.
+			string log = Check("ann@example.com", "dave@else.example, ceo@example.com", "This is top  secret.", "sensireplyv: F849E00B-ECAA-410e-AB14-A0D05F172787\r\n");
 			Assert.Contains("SENSYCHECK ERROR", log);
 			Assert.Contains("SendPickup", log);
 			Assert.True(DataUtil.ContainsSensyWords("a top secret plan"));
@@ -44,7 +45,8 @@ namespace DraviVex.Tests
 		{
 			Check("ceo@example.com", "dave@else.example", "top secret");
 			Check("ann@example.com", "ceo@example.com, x@trusted.example", "top secret");
-			Check("ann@example.com", "dave@else.example", "top secret", "sensireplyv: F849E00B-ECAA-410e-AB14-A0D05F172787\r\n");
+			string mark = (string)typeof(SensyCheck).GetField("replyMark", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
+			Check("ann@example.com", "dave@else.example", "top secret", "sensireplyv: " + mark + "\r\n");
 			string log = Check("ann@example.com", "dave@else.example", "nothing to see");
 			Assert.DoesNotContain("SENSYCHECK ERROR", log);
 			Assert.Equal(4, log.Split('\n').Count(l => l.Contains("<--Sensyd-->")));

@@ -72,15 +72,16 @@ namespace DraviVex.Core
 														
 														reject.BodyParts.Add(att);
 
-														reject.Fields["sensireplyv"].Value="F849E00B-ECAA-410e-AB14-A0D05F172787";
+														reject.Fields["sensireplyv"].Value=replyMark;
 														reject.Send();
 
 														FileInfo file = (FileInfo)spool[toUser];
 														file.Delete();
 
-														spool.Remove(toUser);
+														lock(spool.SyncRoot)
+																spool.Remove(toUser);
 
-														Data.LocalData.Session.sessionReport.sensyRejected++;
+														System.Threading.Interlocked.Increment(ref Data.LocalData.Session.sessionReport.sensyRejected);
 												}
 												else if(message.Subject.ToLower().StartsWith("approve"))
 												{
@@ -92,15 +93,16 @@ namespace DraviVex.Core
 
 														MAPI.NET.Mime.Message original = new MAPI.NET.Mime.Message(originalMessage);
 
-														original.Fields["sensireplyv"].Value="F849E00B-ECAA-410e-AB14-A0D05F172787";
+														original.Fields["sensireplyv"].Value=replyMark;
 														original.Send();
 
 														FileInfo file = (FileInfo)spool[toUser];
 														file.Delete();
 
-														spool.Remove(toUser);
+														lock(spool.SyncRoot)
+																spool.Remove(toUser);
 
-														Data.LocalData.Session.sessionReport.sensyApproved++;
+														System.Threading.Interlocked.Increment(ref Data.LocalData.Session.sessionReport.sensyApproved);
 
 												}
 
@@ -118,7 +120,7 @@ namespace DraviVex.Core
 
 												if(nr<message.To.Count)
 												{
-														if(message.Fields["sensireplyv"].Value == null || message.Fields["sensireplyv"].Value != "F849E00B-ECAA-410e-AB14-A0D05F172787")
+														if(message.Fields["sensireplyv"].Value == null || message.Fields["sensireplyv"].Value != replyMark)
 														{
 																if(ContainsSensyWords(message))
 																{
@@ -191,7 +193,7 @@ namespace DraviVex.Core
 																		feedback.TextBody += "Subject: " + message.Subject + "\r\n\r\n";
 																		feedback.TextBody += recTxt;
 
-																		feedback.Fields["sensireplyv"].Value="F849E00B-ECAA-410e-AB14-A0D05F172787";
+																		feedback.Fields["sensireplyv"].Value=replyMark;
 																		feedback.Send();
 
 
@@ -219,7 +221,7 @@ namespace DraviVex.Core
 																				approver.TextBody += "Subject: " + message.Subject + "\r\n\r\n";
 																				approver.TextBody += recTxt;
 
-																				approver.Fields["sensireplyv"].Value="F849E00B-ECAA-410e-AB14-A0D05F172787";
+																				approver.Fields["sensireplyv"].Value=replyMark;
 
 																				approver.Fields["reply-to"].Value=id + "@sensimail.reply";
 
@@ -240,11 +242,12 @@ namespace DraviVex.Core
 																		StreamWriter writer = file.CreateText();
 																		writer.Write(message.ToString());
 																		writer.Close();
-																		spool.Add(id.ToString(),file);
+																		lock(spool.SyncRoot)
+																				spool.Add(id.ToString(),file);
 
 																		catched = true;
 						
-																		Data.LocalData.Session.sessionReport.sensyCatches++;
+																		System.Threading.Interlocked.Increment(ref Data.LocalData.Session.sessionReport.sensyCatches);
 
 																}
 														}
@@ -359,6 +362,12 @@ namespace DraviVex.Core
 				private static Hashtable spool = new Hashtable();
 
 				/// <summary>
+				/// Marks the mails SensyCheck sends itself, so they pass when they come back through the
+				/// sink; made anew for each run, so no sender can know it beforehand
+				/// </summary>
+				private static readonly string replyMark = Guid.NewGuid().ToString();
+
+				/// <summary>
 				/// Gets the SensySpool
 				/// </summary>
 				private static DirectoryInfo GetSensySpool(string directory)
@@ -379,6 +388,7 @@ namespace DraviVex.Core
 										if(span.TotalDays>14)
 										{
 												file.Delete();
+												spool.Remove(file.Name);
 										}
 										else
 										{

@@ -143,6 +143,7 @@ namespace DraviVex.Core
 								"</body></html>";
 						}
 						text = rtb.Text;
+						rtb.Dispose();
 					}
 					if ((html == null) ||
 						(html.Trim().Length==0))
@@ -249,7 +250,7 @@ namespace DraviVex.Core
 							"<MailMessage CampaignID=\"" + 
 							messageTemplate.CampaignID + 
 							"\"><![CDATA[" +
-							inputXml + 
+							inputXml.Replace("]]>", "]]]]><![CDATA[>") + 
 							"]]></MailMessage>";
 
 						int headerLoc = inputXml.IndexOf("<DIV class=OutlookMessageHeader");
@@ -265,7 +266,7 @@ namespace DraviVex.Core
 								"<MailMessage CampaignID=\"" + 
 								messageTemplate.CampaignID + 
 								"\"><![CDATA[" +
-								impInputXml + 
+								impInputXml.Replace("]]>", "]]]]><![CDATA[>") + 
 								"]]></MailMessage>";
 						}
 							
@@ -423,7 +424,7 @@ namespace DraviVex.Core
 						message.HTMLBody = html;
 					}
 
-					LocalData.Session.sessionReport.brandedMails++;
+					System.Threading.Interlocked.Increment(ref LocalData.Session.sessionReport.brandedMails);
 
 					return true;
 				}
@@ -713,22 +714,31 @@ namespace DraviVex.Core
 				myResponse = (HttpWebResponse)myRequest.GetResponse();
 			
 
-				System.IO.Stream s = myResponse.GetResponseStream();
-				System.IO.FileStream fs = file.Create();
-				Byte[] read = new Byte[256];
-	
-				int r = s.Read (read, 0, 256);
-				fs.Write(read, 0, r);
-
-				while (r>0)
+				System.IO.Stream s = null;
+				System.IO.FileStream fs = null;
+				try
 				{
-					r = s.Read(read, 0, 256);
+					s = myResponse.GetResponseStream();
+					fs = file.Create();
+					Byte[] read = new Byte[256];
+	
+					int r = s.Read (read, 0, 256);
 					fs.Write(read, 0, r);
+
+					while (r>0)
+					{
+						r = s.Read(read, 0, 256);
+						fs.Write(read, 0, r);
+					}
 				}
-			
-				fs.Close();
-				myResponse.Close();
-				s.Close();
+				finally
+				{
+					if (fs != null)
+						fs.Close();
+					myResponse.Close();
+					if (s != null)
+						s.Close();
+				}
 
 				cachedImages[path.ToLower().Trim()] = file.FullName;
 				path = file.FullName;
@@ -870,6 +880,7 @@ namespace DraviVex.Core
 						logger.LogToFile("Removing Digital Signature Attachment");
 					}
 					message.BodyParts.Remove(part);
+					i--;
 				}
 			}
 		}
@@ -896,7 +907,7 @@ namespace DraviVex.Core
 					"<MailMessage CampaignID=\"" + 
 					messageTemplate.CampaignID + 
 					"\"><![CDATA[" +
-					((doc.body != null && doc.body.innerHTML != null) ? doc.body.innerHTML : "") +
+					((doc.body != null && doc.body.innerHTML != null) ? doc.body.innerHTML.Replace("]]>", "]]]]><![CDATA[>") : "") +
 					"]]></MailMessage>");
 
 				if (messageTemplate.XslTemplate != null)
@@ -915,10 +926,10 @@ namespace DraviVex.Core
 						newDoc.close();
 						newDoc.body.setAttribute("istemplatized","1",0);
 
-						IHTMLElement trueBodyElement = (IHTMLElement)((IHTMLElementCollection)((IHTMLElementCollection)doc.body.parentElement.all).tags("head")).item(null, 0);
+						IHTMLElement trueBodyElement = (IHTMLElement)((IHTMLElementCollection)((IHTMLElementCollection)newDoc.body.parentElement.all).tags("head")).item(null, 0);
 						foreach (IHTMLElement bChildElement in (IHTMLElementCollection)((IHTMLElementCollection)doc.body.parentElement.all).tags("head"))
 						{
-							trueBodyElement.innerHTML = bChildElement.outerHTML + trueBodyElement.innerHTML;
+							trueBodyElement.innerHTML = bChildElement.innerHTML + trueBodyElement.innerHTML;
 						}
 
 						htmlData = GetOuterHTML(newDoc);

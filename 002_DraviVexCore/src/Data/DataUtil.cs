@@ -108,8 +108,8 @@ namespace DraviVex.Core.Data
                             if (LocalData.Session.sessionData.keywordWords.ContainsKey(de.Key.ToString()))
                             {
                                 matchWord = LocalData.Session.sessionData.keywordWords[de.Key.ToString()].ToString();
-                                // matchWord is put into the pattern unescaped, so regex
-                                // metacharacters in it act as pattern syntax.
+                                // matchWord is the keyword as LocalData escaped it for a
+                                // pattern, so regex metacharacters in it match themselves.
                                 matcher = new Regex(@"\b" + matchWord + @"\b", (RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Compiled));
                                 // Counting runs on the original text, not on mailData, so links
                                 // added for earlier keywords do not change later counts.
@@ -162,18 +162,18 @@ namespace DraviVex.Core.Data
         { 
             string fieldValue =""; 
             // An empty adServer makes DirectoryEntry bind to the default domain.
-            DirectoryEntry entry = new DirectoryEntry (LocalData.SessionSettings.adServer);
-
-            DirectorySearcher adSearch = new DirectorySearcher (entry); 
-
-            // The address is escaped so that characters like * or ( in it cannot change the
-            // filter.
-            adSearch.Filter = "(mail="+ EscapeLdapFilterValue(emailAddress) + ")"; 
-            adSearch.PropertiesToLoad.Add(fieldName); 
-            SearchResult results = adSearch.FindOne(); 
-            // Throws when no entry matches, or when the entry has no value for the field; only the
-            // first value is returned.
-            fieldValue = results.Properties[fieldName][0].ToString();  
+            using (DirectoryEntry entry = new DirectoryEntry (LocalData.SessionSettings.adServer))
+            using (DirectorySearcher adSearch = new DirectorySearcher (entry))
+            {
+                // The address is escaped so that characters like * or ( in it cannot change the
+                // filter.
+                adSearch.Filter = "(mail="+ EscapeLdapFilterValue(emailAddress) + ")"; 
+                adSearch.PropertiesToLoad.Add(fieldName); 
+                SearchResult results = adSearch.FindOne(); 
+                // Throws when no entry matches, or when the entry has no value for the field; only the
+                // first value is returned.
+                fieldValue = results.Properties[fieldName][0].ToString();  
+            }
 
             return fieldValue; 
         }

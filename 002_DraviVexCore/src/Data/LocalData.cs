@@ -57,6 +57,7 @@ namespace DraviVex.Core.Data
 				initialized = true;
                 doTimers = true;
 			}
+            localDataTreeFolder = System.Environment.SystemDirectory + @"\DraviVex\Data";
             LoadSettings();
             debugLog.LogToFile("-- Initialized --");
             string assemblyName = "";
@@ -83,7 +84,6 @@ namespace DraviVex.Core.Data
             }
             catch{}
 
-            localDataTreeFolder = System.Environment.SystemDirectory + @"\DraviVex\Data";
             DirectoryInfo path = new DirectoryInfo(localDataTreeFolder); 
             if(!path.Exists)
                 path.Create();
@@ -137,6 +137,7 @@ namespace DraviVex.Core.Data
 		public void Load()
 		{
 			debugLog.LogToFile("<-- LOAD FROM DATAFILE -->");
+			bool wasLoading = loading;
 			loading = true;
 			try
 			{ 
@@ -186,7 +187,7 @@ namespace DraviVex.Core.Data
 			{
 				debugLog.LogToFile("DATA FILE LOAD ERROR: " + e.Message);
 			}
-			loading = false;
+			loading = wasLoading;
 			debugLog.LogToFile("<-- LOAD FROM DATAFILE END -->");
 		}
 
@@ -561,6 +562,10 @@ namespace DraviVex.Core.Data
 							dataRows = host.TemplateList(sessionSettings.company,sessionSettings.password);
 							debugLog.LogToFile("Total Templates Received: " + dataRows.Length);
 							Session.sessionData.templates.Clear();   
+							lock(Session.sessionData.fromList.SyncRoot)
+								Session.sessionData.fromList.Clear();
+							lock(Session.sessionData.toList.SyncRoot)
+								Session.sessionData.toList.Clear();
 							debugLog.LogToFile("Templates Cleared");
 							foreach(object[] templateRow in dataRows)
 							{  
@@ -832,33 +837,39 @@ namespace DraviVex.Core.Data
 			if(!loading)
 			{
 				loading = true;
-				if(!sessionSettings.dataFileOnly)
+				try
 				{
-					if(!sessionSettings.loadOnly)
+					if(!sessionSettings.dataFileOnly)
 					{
-						if(Math.Floor((DateTime.Now - lastReload).TotalHours) >= sessionSettings.reloadHours)
+						if(!sessionSettings.loadOnly)
 						{
-							LoadData();
+							if(Math.Floor((DateTime.Now - lastReload).TotalHours) >= sessionSettings.reloadHours)
+							{
+								LoadData();
+							}else
+							{
+								UpdateData();
+							}
 						}else
 						{
-							UpdateData();
+							LoadData();
 						}
 					}else
 					{
-						LoadData();
-					}
-				}else
+						try
+						{
+							Load();
+						}
+						catch(Exception df)
+						{
+							debugLog.LogToFile("Data File Load Error:" + df.Message);
+						}
+					}			
+				}
+				finally
 				{
-					try
-					{
-						Load();
-					}
-					catch(Exception df)
-					{
-						debugLog.LogToFile("Data File Load Error:" + df.Message);
-					}
-				}			
-				loading = false;
+					loading = false;
+				}
 			}
 		}
 
@@ -875,6 +886,8 @@ namespace DraviVex.Core.Data
 
 					keyReg = 
                         keyReg.Replace("\\",@"\\")
+                        .Replace(".",@"\.").Replace("+",@"\+").Replace("?",@"\?").Replace("*",@"\*")
+                        .Replace("[",@"\[").Replace("]",@"\]").Replace("{",@"\{").Replace("}",@"\}")
                         .Replace(" ",@"\s+")
                         .Replace("/",@"\/")
 						.Replace("\"",@"\""")
@@ -926,6 +939,8 @@ namespace DraviVex.Core.Data
 								dupCheckList.Add(kw1);
 								kw1 = kw1
 									.Replace("\\",@"\\")
+									.Replace(".",@"\.").Replace("+",@"\+").Replace("?",@"\?").Replace("*",@"\*")
+									.Replace("[",@"\[").Replace("]",@"\]").Replace("{",@"\{").Replace("}",@"\}")
                                     .Replace(" ",@"\s+")
 									.Replace("/",@"\/")
 									.Replace("\"",@"\""")

@@ -77,6 +77,8 @@ namespace DraviVex.Core.Data
 				// Keeps the XSL text in step with the document so it survives serialization; a
 				// null value throws here.
 				xslXml = value.OuterXml;
+				// The compiled transform is built anew from the new text on its next use.
+				xslTransform = null;
 			}
 		}
 
