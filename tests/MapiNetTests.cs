@@ -63,6 +63,12 @@ namespace DraviVex.Tests
 			Assert.Equal("Hello Bob, the total is = 42 and this line is long enough that it was wrapped by a soft break.", msg.TextBody.Trim());
 			// base64
 			Assert.Contains("Hello <b>Bob</b>", msg.HTMLBody);
+
+			// The same mail with bare LF line breaks.
+			Message lf = new Message(File.ReadAllText(Data("sample.eml")).Replace("\r\n", "\n"));
+			Assert.Equal("Quarterly figures", lf.Subject);
+			Assert.Equal(msg.TextBody, lf.TextBody);
+			Assert.Equal(msg.HTMLBody, lf.HTMLBody);
 		}
 
 		[Fact]
@@ -91,6 +97,34 @@ namespace DraviVex.Tests
 			Message again = new Message(msg.ToString());
 			Assert.Equal("text", again.TextBody.Trim());
 			Assert.Equal("<b>html</b>", again.HTMLBody.Trim());
+		}
+
+		[Fact]
+		public void HeaderFieldsAreRemovedAndWritten()
+		{
+			Message msg = new Message(PlainMail);
+			msg.Fields.Remove(new Field("From", "someone@example.com"));
+			Assert.Equal("bob@example.org", msg.Fields["To"].Value);
+			msg.Fields.Remove(msg.Fields["To"]);
+			Assert.False(msg.Fields.ContainsKey("To"));
+			Assert.Equal("Plain", msg.Fields["Subject"].Value);
+
+			Field type = new Field("Content-Type", "text/plain");
+			type.Parameters["charset"] = "us-ascii";
+			type.Parameters["format"] = "flowed";
+			Assert.Equal("Content-Type: text/plain;\r\n\tcharset=us-ascii;\r\n\tformat=flowed", type.ToString());
+		}
+
+		[Fact]
+		public void ContentStreamDecodesFromAnOffsetAndReadsEightBitText()
+		{
+			ContentStream stream = new ContentStream(ContentTransferEncoding.Base64, "text/plain");
+			byte[] encoded = Encoding.ASCII.GetBytes("xxYWJj");
+			stream.WriteEncoded(encoded, 2, 4);
+			Assert.Equal("abc", Encoding.ASCII.GetString(stream.ToByteArray()));
+
+			Message msg = new Message("Content-Type: text/plain\r\nContent-Transfer-Encoding: 8bit\r\n\r\nCaf\u00e9\r\n");
+			Assert.Equal("Caf\u00e9", msg.Body.ToString().Trim());
 		}
 
 		[Fact]
@@ -132,6 +166,34 @@ namespace DraviVex.Tests
 			Assert.NotNull(related);
 			Assert.Equal(File.ReadAllBytes(Data("logo.gif")), related.Body.ToByteArray());
 			Assert.Contains("Hello <b>Bob</b>", again.HTMLBody);
+		}
+
+		[Fact]
+		public void RelatedPartFromHttpSendsTheCredentials()
+		{
+			int port = 19500 + new Random().Next(400);
+			HttpListener server = new HttpListener();
+			server.Prefixes.Add("http://127.0.0.1:" + port + "/");
+			server.AuthenticationSchemes = AuthenticationSchemes.Basic;
+			server.Start();
+			try
+			{
+				server.BeginGetContext(result =>
+				{
+					HttpListenerContext context = server.EndGetContext(result);
+					bool allowed = ((HttpListenerBasicIdentity)context.User.Identity).Password == "pw";
+					context.Response.StatusCode = allowed ? 200 : 403;
+					context.Response.OutputStream.Write(new byte[] { 71, 73, 70 }, 0, 3);
+					context.Response.Close();
+				}, null);
+				Message msg = new Message(PlainMail);
+				BodyPart part = (BodyPart)msg.AddRelatedPartOrAttachment("http://127.0.0.1:" + port + "/logo.gif", "logo1", "user", "pw", null, 0, null, null);
+				Assert.Equal(new byte[] { 71, 73, 70 }, part.Body.ToByteArray());
+			}
+			finally
+			{
+				server.Close();
+			}
 		}
 
 		static BodyPart FindByContentId(BodyPart part, string id)
@@ -195,6 +257,32 @@ namespace DraviVex.Tests
 			Assert.Equal("Category", named.Name.Name);
 			Assert.Equal(new[] { "Keywords-test", "Second" }, Array.ConvertAll(named.Values, v => (string)v.Value));
 			Assert.Single(again.GetTNEFMessage().Attachments);
+
+			// TNEF data without a correlation key is written too.
+			props.RemoveProperty(MAPIPropertyID.PR_TNEF_CORRELATION_KEY);
+			Assert.Equal("Branded report", new Message(again.ToString()).Subject);
+		}
+
+		[Fact]
+		public void TnefPropertyBlockWithClsidAndNullValues()
+		{
+			// Three properties: a 16-byte CLSID, a LONG of 7, and a NULL.
+			byte[] block = new byte[4 + 4 + 16 + 4 + 4 + 4];
+			BitConverter.GetBytes(3).CopyTo(block, 0);
+			BitConverter.GetBytes((ushort)0x48).CopyTo(block, 4);
+			BitConverter.GetBytes((ushort)0x6000).CopyTo(block, 6);
+			Guid.NewGuid().ToByteArray().CopyTo(block, 8);
+			BitConverter.GetBytes((ushort)0x03).CopyTo(block, 24);
+			BitConverter.GetBytes((ushort)0x6001).CopyTo(block, 26);
+			BitConverter.GetBytes(7).CopyTo(block, 28);
+			BitConverter.GetBytes((ushort)0x01).CopyTo(block, 32);
+			BitConverter.GetBytes((ushort)0x6002).CopyTo(block, 34);
+			MAPIProperties props = new MAPIProperties(block, 0);
+			Assert.Equal(block.Length, props.RawLength);
+			Assert.Equal(16, ((byte[])props.GetPropertyValue((MAPIPropertyID)0x6000)).Length);
+			Assert.Equal(7, props.GetPropertyValue((MAPIPropertyID)0x6001));
+			props.SetPropertyValue((MAPIPropertyID)0x6002, "set");
+			Assert.Equal("set", props.GetPropertyValue((MAPIPropertyID)0x6002));
 		}
 
 		[Fact]
@@ -265,6 +353,10 @@ namespace DraviVex.Tests
 			Message msg = new Message("Content-Type: text/calendar\r\n\r\nBEGIN:VCALENDAR\r\nBEGIN:VEVENT\r\n" + vevent.Replace("\n", "\r\n") + "END:VEVENT\r\nEND:VCALENDAR\r\n");
 			string text = CalendarUtil.GetCalendarTextFromXml(CalendarUtil.GetCalendarXml(msg));
 			Assert.Contains("BEGIN:VEVENT\n" + vevent + "END:VEVENT", text.Replace("\r", ""));
+
+			// A line without a colon carries on into the next folded line only.
+			Message folded = new Message("Content-Type: text/calendar\r\n\r\nBEGIN:VCALENDAR\r\nBEGIN:VEVENT\r\nDESCRIPTION:a\r\nb\r\n c\r\n d\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n");
+			Assert.Equal("abcd", ((XmlElement)CalendarUtil.GetCalendarXml(folded).DocumentElement.SelectSingleNode("vevent")).GetAttribute("DESCRIPTION"));
 		}
 
 		[Fact]
@@ -316,6 +408,9 @@ namespace DraviVex.Tests
 			}
 			Assert.Equal(text, Encoding.Default.GetString(new QuotedPrintable("text/plain").Decode(Encoding.ASCII.GetBytes(qp))));
 			Assert.Equal("", new Message("Content-Type: text/plain\r\nContent-Transfer-Encoding: quoted-printable\r\n\r\n\r\n").TextBody);
+			// Data that ends in an escaped line break before a soft break keeps it.
+			Assert.Equal("ab\r\n", Encoding.ASCII.GetString(new QuotedPrintable("text/plain").Decode(Encoding.ASCII.GetBytes("ab=0D=0A=\r\n"))));
+			Assert.Equal("one=\r\ntwo three", new QuotedPrintable("text/plain").Decode("one=3D\r\ntwo=\r\n three"));
 
 			byte[] bin = new byte[200];
 			new Random(1).NextBytes(bin);
@@ -361,6 +456,11 @@ namespace DraviVex.Tests
 			RecipientServerList other = new RecipientServerList();
 			other.MXServers.Add(new MailServer { Server = "127.0.0.9" });
 			Assert.Null(ours.MatchRecipient(other));
+
+			// Removing a server that is not in the collection changes nothing.
+			MailServer third = ours[1];
+			ours.Remove(new MailServer { Server = "127.0.0.2" });
+			Assert.Same(third, ours["127.0.0.3"]);
 		}
 	}
 }

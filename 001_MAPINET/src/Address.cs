@@ -192,7 +192,7 @@ namespace MAPI.NET
 		/// </summary>
 		internal virtual byte[] GetBytes() 
 		{
-			byte[] name=Encoding.Default.GetBytes(displayName);
+			byte[] name=Encoding.Default.GetBytes(displayName ?? "");
 			// Joined with a colon so the byte constructor can split type from address at the first
 			// colon.
 			string typeADDR=type + ":" + address;

@@ -17,6 +17,12 @@ namespace MAPI.NET
  			private static extern uint DnsQuery ([MarshalAs(UnmanagedType.LPStr)] string lpstrName, [MarshalAs(UnmanagedType.U2)] ushort wType,[MarshalAs(UnmanagedType.U4)] uint fOptions, [MarshalAs(UnmanagedType.U4)] uint  t1,ref uint prr, [MarshalAs(UnmanagedType.U4)] uint t3);
 
 		/// <summary>
+		/// dnsapi's DnsRecordListFree function, which frees the record list DnsQuery returned.
+		/// </summary>
+		[DllImportAttribute("dnsapi.dll", EntryPoint="DnsRecordListFree")]
+			private static extern void DnsRecordListFree(IntPtr pRecordList, int FreeType);
+
+		/// <summary>
 		/// Lookup all DNS types.
 		/// </summary>
 		public IEnumerator LookupAll(string strDomain)
@@ -84,6 +90,9 @@ namespace MAPI.NET
 					}
 							
 					while(p.ToInt32() != 0 );
+
+					// 1 is DnsFreeRecordList: the records and their data.
+					DnsRecordListFree(new IntPtr(ptr), 1);
 
 				}
 			}

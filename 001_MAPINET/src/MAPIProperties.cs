@@ -144,9 +144,9 @@ namespace MAPI.NET
 							offset +=length;
 							break;
 						case 72: // CLSID
-							// CLSID values are read as 20 bytes here.
-							values[j] = new MAPIValue((MAPIPropertyType)type, buffer, offset, 20);
-							offset +=20;
+							// A CLSID is a 16-byte GUID.
+							values[j] = new MAPIValue((MAPIPropertyType)type, buffer, offset, 16);
+							offset +=16;
 							break;
 						default:
 							throw new IOException("Unknown MAPI type: " + type);

@@ -131,9 +131,9 @@ namespace MAPI.NET
 			}
 			set 
 			{
-				// values must not be null here; an empty array gets a new single value of the
-				// property's type.
-				if (values.Length > 0) 
+				// A property without values, or whose first slot is null (a parsed NULL type),
+				// gets a new single value of the property's type.
+				if ((Length > 0) && (values[0] != null)) 
 				{
 					values[0].Value = value;
 				} 

@@ -121,10 +121,12 @@ namespace MAPI.NET
 		}
 		public void Remove(MailServer value)
 		{
-			mailServerList.Remove(value);
-			// Removes the first entry with the same IP text, which may be a different index than
-			// the server removed above when two servers share an IP.
-			mailServerIPList.Remove(value.IP.ToString());
+			// Both lists lose the entry at the server's own index, so they stay parallel.
+			int index = mailServerList.IndexOf(value);
+			if (index >= 0)
+			{
+				RemoveAt(index);
+			}
 		}
 		public bool Contains(MailServer value)
 		{

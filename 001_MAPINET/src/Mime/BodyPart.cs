@@ -620,6 +620,19 @@ namespace MAPI.NET.Mime
 		protected void ParseContent(byte[] buffer)
 		{
 			Encoding enc = Encoding.Default;
+
+			// The byte counts below take every line break as CRLF: a bare LF, as in mail written
+			// with Unix line breaks, is read as CRLF.
+			MemoryStream crlf = new MemoryStream(buffer.Length);
+			for (int i = 0; i < buffer.Length; i++)
+			{
+				if (buffer[i] == '\n' && (i == 0 || buffer[i - 1] != '\r'))
+				{
+					crlf.WriteByte((byte)'\r');
+				}
+				crlf.WriteByte(buffer[i]);
+			}
+			buffer = crlf.ToArray();
 			
 			string strData = enc.GetString(buffer);
 			StringReader sr = new StringReader(strData);
@@ -999,7 +1012,11 @@ namespace MAPI.NET.Mime
 				// Get and save key attributes - could have been updated after the stream was created
 				MAPIProperties objProps = (MAPIProperties)this.GetTNEFMessage().GetAttribute(AttributeID.attMAPIProps).Value;
 				byte[] key = (byte[])objProps.GetPropertyValue(MAPIPropertyID.PR_TNEF_CORRELATION_KEY);
-				this.fields["X-MS-TNEF-Correlator"].Value = Utils.RemoveTerminatingNulls(Encoding.Default.GetString(key));
+				// TNEF data without a correlation key leaves the header as it is.
+				if (key != null)
+				{
+					this.fields["X-MS-TNEF-Correlator"].Value = Utils.RemoveTerminatingNulls(Encoding.Default.GetString(key));
+				}
 			}
 			else if (this.BodyParts.Count > 0 && this.IsContentType("multipart/*"))
 			{

@@ -172,6 +172,8 @@ namespace MAPI.NET.Mime
 					{
 						// Pretend as if the last unparsed text was not written.
 						string newAttributeValue = currentAttributeValue + currentLine.Substring(1);
+						// The carried text is used up here; only the branch below carries it on.
+						currentAttributeValue = "";
 
 						// check for ":", words to the left are element names, and words to the right are
 						// enclosed attribute values.

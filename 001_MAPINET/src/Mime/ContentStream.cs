@@ -198,9 +198,8 @@ namespace MAPI.NET.Mime
 		/// </summary>
 		public void WriteEncoded(byte[] encodedBuffer, int offset, int count)
 		{
-			// Copies count - offset bytes starting at offset, so count is treated as an end index
-			// rather than a length.
-			byte[] looseEnds = new byte[ count - offset ];
+			// Copies count bytes starting at offset.
+			byte[] looseEnds = new byte[ count ];
 			System.Array.Copy( encodedBuffer, offset, looseEnds, 0, looseEnds.Length );
 			
 			byte[] temp;
@@ -262,10 +261,6 @@ namespace MAPI.NET.Mime
 		#endregion
 
 		#region ToString
-		/// <summary>
-		/// Unlike GetEncodedBody, EightBit content is read as big-endian UTF-16, so the two methods
-		/// can return different text for the same bytes.
-		/// </summary>
 		public override string ToString()
 		{
 			byte[] buffer = ToByteArray();
@@ -279,8 +274,6 @@ namespace MAPI.NET.Mime
 				case ContentTransferEncoding.QuotedPrintable:
 					Mime.ContentEncodings.QuotedPrintable encodingQuoted = new ContentEncodings.QuotedPrintable( contentType );
 					return encodingQuoted.GetEncodedBody( buffer );
-				case ContentTransferEncoding.EightBit:
-                    return System.Text.Encoding.BigEndianUnicode.GetString( buffer );
 				default:
 					return System.Text.Encoding.Default.GetString( buffer );				
 			}

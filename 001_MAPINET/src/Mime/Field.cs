@@ -83,8 +83,8 @@ namespace MAPI.NET.Mime
 
 		#region ToString
 		/// <summary>
-		/// Each parameter goes on a folded continuation line ending in ";". For example
-		/// "Content-Type: text/plain\r\n\tcharset=us-ascii;".
+		/// Each parameter goes on a folded continuation line after a ";". For example
+		/// "Content-Type: text/plain;\r\n\tcharset=us-ascii".
 		/// </summary>
 		public override string ToString()
 		{
@@ -92,7 +92,7 @@ namespace MAPI.NET.Mime
 			Buffer.Append( this.value );
 			for(int i = 0; i < parameters.Count; i++)
 			{
-				Buffer.Append("\r\n\t" + parameters.AllKeys[ i ] + "=" + parameters[ i ] + ";" );
+				Buffer.Append(";\r\n\t" + parameters.AllKeys[ i ] + "=" + parameters[ i ] );
 			}
 
 			return Buffer.ToString();

@@ -152,11 +152,12 @@ namespace MAPI.NET.Mime
 
         public void Remove(Field value)
         {
-            fieldList.Remove( value );
-			// Removes the first name entry equal to the name, which may not be at the removed
-			// field's index when there are duplicate or differently cased names, and the lists
-			// then drift apart.
-			fieldNameList.Remove( value.Name.ToString() );
+            // Both lists lose the entry at the field's own index, so they stay aligned.
+            int index = fieldList.IndexOf( value );
+            if (index >= 0)
+            {
+                RemoveAt( index );
+            }
         }
 
         public bool Contains(Field value)

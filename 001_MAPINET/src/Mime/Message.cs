@@ -567,6 +567,11 @@ namespace MAPI.NET.Mime
 
 					webRequest.Proxy = proxy;
 
+					if (username != null)
+					{
+						webRequest.Credentials = new System.Net.NetworkCredential(username, password);
+					}
+
 					httpWebResponse = (System.Net.HttpWebResponse)webRequest.GetResponse();
 
 					iStream = httpWebResponse.GetResponseStream();
@@ -764,7 +769,7 @@ namespace MAPI.NET.Mime
 				}
 			}
 
-			return AddRelatedPartOrAttachment(url, id, null, null, webProxy);
+			return AddRelatedPartOrAttachment(url, id, username, password, webProxy);
 		}
 
 		/// <overloads>Adds an embedded related item to a HTML e-mail message.</overloads>

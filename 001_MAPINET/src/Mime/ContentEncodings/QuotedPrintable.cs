@@ -54,12 +54,13 @@ namespace MAPI.NET.Mime.ContentEncodings
 			StringReader rdr = new StringReader(encodedString);
 
 			string line = "";
+			bool lineIsFullLine = false;
 			// ReadLine drops the CR/LF, so each full line gets "\r\n" re-added below; a line
 			// ending in '=' is a soft break and is joined to the next with nothing added.
 			while((line = rdr.ReadLine()) != null)
 			{
 				// This line does not include the terminating \r\n - add this back on later if it checks out
-				bool lineIsFullLine = true;
+				lineIsFullLine = true;
 				if (line.EndsWith("="))
 				{
 					// Next line is not actually on a new line.. don't append the \r\n on this one
@@ -112,8 +113,8 @@ namespace MAPI.NET.Mime.ContentEncodings
 				}
 			}
 
-			// Remove the "\r\n" added after the last line, where there is one
-			if (arry.Count >= 2 && (byte)arry[arry.Count - 2] == 13 && (byte)arry[arry.Count - 1] == 10)
+			// Remove the "\r\n" added after the last line, where it was a full line
+			if (lineIsFullLine)
 			{
 				arry.RemoveRange(arry.Count - 2, 2);
 			}
@@ -160,19 +161,27 @@ namespace MAPI.NET.Mime.ContentEncodings
 			string unencodedString = "";
 			StringReader rdr = new StringReader(encodedString);
 			string line = "";
-			// Unlike the byte version, no line breaks are put back here, so hard line breaks are
-			// lost and all lines are joined; a trailing '=' is simply removed.
+			bool lineIsFullLine = false;
+			// As in the byte version, hard line breaks come back as "\r\n" between lines; a
+			// trailing '=' is a soft break and joins the next line.
 			while((line = rdr.ReadLine()) != null)
 			{
 				// Soft line breaks in quoted-printable are marked with a trailing '='
 				if (line.EndsWith("="))
 				{
 					unencodedString += HexDecoder(line.Remove(line.Length - 1, 1));
+					lineIsFullLine = false;
 				}
 				else
 				{
-					unencodedString += HexDecoder(line);
+					unencodedString += HexDecoder(line) + "\r\n";
+					lineIsFullLine = true;
 				}
+			}
+			// The "\r\n" after the last line, where it was a full line, is not part of the text
+			if (lineIsFullLine)
+			{
+				unencodedString = unencodedString.Remove(unencodedString.Length - 2, 2);
 			}
 			return unencodedString;
 		}
