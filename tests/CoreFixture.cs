@@ -67,6 +67,8 @@ namespace DraviVex.Tests
 			Assert.StartsWith("Listening", service.StandardOutput.ReadLine());
 		}
 
+		public int ServiceId { get { return service.Id; } }
+
 		public void StopService()
 		{
 			if (service != null && !service.HasExited)

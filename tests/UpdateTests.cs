@@ -86,13 +86,36 @@ namespace DraviVex.Tests
 			File.WriteAllText(Path.Combine(updates, "Later.txt"), "later");
 		}
 
-		/// <summary>Runs the service's start in this process, as mono-service does.</summary>
-		static void StartService()
+		/// <summary>How many checks the service's log shows; read while the service may write it.</summary>
+		static int Checks()
+		{
+			if (!File.Exists("DraviVexUpdate.log"))
+				return 0;
+			using (StreamReader log = new StreamReader(new FileStream("DraviVexUpdate.log", FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+				return log.ReadToEnd().Split('\n').Count(l => l.Contains("Checking For Updates"));
+		}
+
+		/// <summary>
+		/// Runs the service's start in this process, as mono-service does, then waits for the check
+		/// that the start sets off beside it.
+		/// </summary>
+		static void StartService(Action started = null)
 		{
 			Type type = typeof(DraviVex.Update.UpdateService);
 			object service = Activator.CreateInstance(type);
+			int checks = Checks();
 			type.GetMethod("OnStart", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(service, new object[] { new string[0] });
+			if (started != null)
+				started();
+			FieldInfo updating = type.GetField("updating", BindingFlags.Instance | BindingFlags.NonPublic);
+			for (int i = 0; i < 900 && (Checks() == checks || (bool)updating.GetValue(service)); i++)
+				Thread.Sleep(100);
 			type.GetMethod("OnStop", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(service, null);
+		}
+
+		static void Signal(string signal, int process)
+		{
+			Process.Start("kill", "-" + signal + " " + process).WaitForExit();
 		}
 
 		static string WaitForLog(string file, string text)
@@ -175,10 +198,38 @@ namespace DraviVex.Tests
 		{
 			MakeCore(Directory.CreateDirectory(Path.Combine(install, "Updates", "01Jan20201130")).FullName, "1.5.0.0");
 			MakeCore(Directory.CreateDirectory(Path.Combine(install, "Updates", "01Jan20202207")).FullName, "2.0.0.0");
+			Directory.CreateDirectory(Path.Combine(install, "Updates", "Old packages"));
 			Process installer = Process.Start(new ProcessStartInfo("mono", "DraviVex.Update.Install.exe") { WorkingDirectory = install, UseShellExecute = false, RedirectStandardOutput = true });
 			installer.StandardOutput.ReadToEnd();
 			installer.WaitForExit();
 			Assert.Equal(new Version(2, 0, 0, 0), AssemblyName.GetAssemblyName(Path.Combine(install, "DraviVex.Core.dll")).Version);
+		}
+
+		string[] Install(string package)
+		{
+			Process installer = Process.Start(new ProcessStartInfo("mono", "DraviVex.Update.Install.exe \"" + package + "\"") { WorkingDirectory = install, UseShellExecute = false, RedirectStandardOutput = true });
+			installer.StandardOutput.ReadToEnd();
+			installer.WaitForExit();
+			return File.ReadAllLines(tools).Select(l => l.Split('\t')[0] + " " + l.Split('\t')[1]).ToArray();
+		}
+
+		[Fact]
+		public void InstallerRestartsTheServicesAndRunsThePostScripts()
+		{
+			// A config that cannot be read fails the update after the services were stopped.
+			string broken = Directory.CreateDirectory(Path.Combine(install, "Updates", "01Jan20200100")).FullName;
+			MakeCore(broken, "2.0.0.0");
+			File.WriteAllText(Path.Combine(broken, "UpdateConfig.xml"), "<UpdateConfig>");
+			Assert.Contains("cscript.exe register.vbs", Install(broken));
+
+			// A config with no entry for this version has nothing to apply; the post scripts still run.
+			File.Delete(tools);
+			string package = Directory.CreateDirectory(Path.Combine(install, "Updates", "01Jan20200200")).FullName;
+			MakeCore(package, "3.0.0.0");
+			File.WriteAllText(Path.Combine(package, "UpdateConfig.xml"), Config);
+			File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(package, "Scripts")).FullName, "Post_b.vbs"), "b");
+			Assert.Contains("cscript.exe " + Path.Combine(package, "Scripts", "Post_b.vbs"), Install(package));
+			Assert.Equal(new Version(3, 0, 0, 0), AssemblyName.GetAssemblyName(Path.Combine(install, "DraviVex.Core.dll")).Version);
 		}
 
 		[Fact]
@@ -204,6 +255,58 @@ namespace DraviVex.Tests
 			StartService();
 			Assert.True(File.Exists(Directory.GetDirectories(Path.Combine(install, "Updates")).Single() + "/DraviVex.Core.dll"));
 			WaitForLog(tools, "register.vbs");
+		}
+
+		[Fact]
+		public void StartDoesNotWaitForASlowDataService()
+		{
+			CoreFixture.SetSetting("UpdateHour", (DateTime.Now.Hour + 12) % 24);
+			Signal("STOP", fixture.ServiceId);
+			try
+			{
+				Stopwatch watch = Stopwatch.StartNew();
+				StartService(() =>
+				{
+					Assert.True(watch.Elapsed < TimeSpan.FromSeconds(10));
+					Signal("CONT", fixture.ServiceId);
+				});
+			}
+			finally
+			{
+				Signal("CONT", fixture.ServiceId);
+			}
+		}
+
+		[Fact]
+		public void TimerChecksAgainAfterAFailedCheck()
+		{
+			CoreFixture.SetSetting("UpdateHour", (DateTime.Now.Hour + 12) % 24);
+			Type type = typeof(DraviVex.Update.UpdateService);
+			object service = Activator.CreateInstance(type);
+			MethodInfo elapsed = type.GetMethod("timer_Elapsed", BindingFlags.Instance | BindingFlags.NonPublic);
+			// The data service is down, so asking it for a forced update fails.
+			fixture.StopService();
+			try
+			{
+				Assert.ThrowsAny<Exception>(() => elapsed.Invoke(service, new object[] { null, null }));
+				Assert.False((bool)type.GetField("updating", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(service));
+			}
+			finally
+			{
+				fixture.StartService();
+			}
+		}
+
+		[Fact]
+		public void DownloadReplacesALongerFile()
+		{
+			MakeUpdates();
+			string target = Path.Combine(install, "Exact.bin");
+			File.WriteAllBytes(target, new byte[1000]);
+			WebDataConnection connection = new WebDataConnection("http://127.0.0.1:" + fixture.Port + "/DataTransfer.asmx");
+			typeof(DraviVex.Update.UpdateService).GetMethod("GetFile", BindingFlags.Instance | BindingFlags.NonPublic)
+				.Invoke(new DraviVex.Update.UpdateService(), new object[] { connection, "Exact.bin", target });
+			Assert.Equal(File.ReadAllBytes(Path.Combine(updates, "Exact.bin")), File.ReadAllBytes(target));
 		}
 
 		[Fact]

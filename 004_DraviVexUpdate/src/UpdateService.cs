@@ -84,7 +84,21 @@ namespace DraviVex.Update
 			this.timer.Start();
 
 			logger.LogToFile("Timer Initialized");
-			this.CheckUpdates();
+			// The first check runs beside the start, so that a slow data service or an update prompt
+			// does not keep the service from starting.
+			System.Threading.Thread check = new System.Threading.Thread(delegate()
+			{
+				try
+				{
+					this.timer_Elapsed(this, null);
+				}
+				catch (Exception Ex)
+				{
+					logger.LogToFile("Error While Checking For Updates:\r\n" + Ex.Message + "\r\nStack Trace:" + Ex.StackTrace);
+				}
+			});
+			check.IsBackground = true;
+			check.Start();
 		}
  
 		/// <summary>
@@ -471,7 +485,7 @@ namespace DraviVex.Update
 
 				FileStream stream = null;
 				if (file.Exists)
-					stream = file.OpenWrite();
+					stream = file.Open(FileMode.Truncate, FileAccess.Write);
 				else
 					stream = file.Create();
 
@@ -485,8 +499,14 @@ namespace DraviVex.Update
 			if (!updating)
 			{ 
 				updating = true; 
-				this.CheckUpdates();
-				updating = false;
+				try
+				{
+					this.CheckUpdates();
+				}
+				finally
+				{
+					updating = false;
+				}
 			}
 		}
 	

@@ -41,8 +41,9 @@ namespace DraviVex.Update.Install
 					foreach(DirectoryInfo packageFolder in packages)
 					{	
 						string dirName = packageFolder.Name;
-						DateTime updateDate = DateTime.ParseExact(dirName, "ddMMMyyyyHHmm", null);
-						if(updateDate>lastPackageDate)
+						DateTime updateDate;
+						// A folder not named as a package is passed over.
+						if(DateTime.TryParseExact(dirName, "ddMMMyyyyHHmm", null, System.Globalization.DateTimeStyles.None, out updateDate) && updateDate>lastPackageDate)
 						{
 							lastPackageDate = updateDate;
 							lastUpdatePath = packageFolder.FullName;
@@ -63,6 +64,10 @@ namespace DraviVex.Update.Install
 			}
 
 
+			// The install folder once the services are stopped for the update, so that an error
+			// starts them again.
+			string stoppedPath = null;
+
 			try
 			{
 				
@@ -80,16 +85,19 @@ namespace DraviVex.Update.Install
 				// Find Registry Keys
 				LogToFile("Read Required Values From Registry");
 				RegistryKey regKey	= Registry.LocalMachine.OpenSubKey(@"SOFTWARE\DraviVex",false);
-				string company		= regKey.GetValue("Company","").ToString();
-				string draviVexPath	= regKey.GetValue("InstallPath","").ToString();
-				regKey.Close();
+				// Without the product key, the company is empty and the default install path is used.
+				string company		= (regKey == null) ? "" : regKey.GetValue("Company","").ToString();
+				string draviVexPath	= (regKey == null) ? "" : regKey.GetValue("InstallPath","").ToString();
+				if(regKey != null){
+					regKey.Close();
+				}
 			
 				if(draviVexPath==""){
 					draviVexPath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + "\\DraviVex";
 				}
 			
 				regKey		= Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\.NETFramework",false);
-				string netInstallRoot	=  regKey.GetValue("InstallRoot",Environment.GetEnvironmentVariable("WINDIR") + @"\Microsoft.NET\Framework").ToString();
+				string netInstallRoot	=  regKey.GetValue("InstallRoot",Environment.GetEnvironmentVariable("WINDIR") + @"\Microsoft.NET\Framework\").ToString();
 				netInstallRoot	= netInstallRoot + "v1.1.4322\\";
 				regKey.Close();
 
@@ -164,6 +172,7 @@ namespace DraviVex.Update.Install
 					StopUpdateService();
 					
 					StopSink(draviVexPath);
+					stoppedPath = draviVexPath;
 
 					// Copy New Core into Directory
 
@@ -196,7 +205,8 @@ namespace DraviVex.Update.Install
 						xmlConfig.Load(updateFolder + "\\UpdateConfig.xml");
 						LogToFile("Config File Loaded");
 
-						XmlElement FromCoreNode		= (XmlElement) xmlConfig.DocumentElement.SelectSingleNode("//FromCore[@ToVersion='"+updateVersion+"' and (not(@OnlyCompany) or @OnlyCompany = '' or @OnlyCompany = '"+company+"')]");
+						// A config without an entry for this version and company has nothing to apply.
+						XmlElement FromCoreNode		= (XmlElement) (xmlConfig.DocumentElement.SelectSingleNode("//FromCore[@ToVersion='"+updateVersion+"' and (not(@OnlyCompany) or @OnlyCompany = '' or @OnlyCompany = '"+company+"')]") ?? xmlConfig.CreateElement("FromCore"));
 
 								// Remove Files
 						XmlNodeList fileNodes = FromCoreNode.SelectNodes("RemoveFile");
@@ -324,7 +334,7 @@ namespace DraviVex.Update.Install
 							
 
 
-						regKey		= Registry.LocalMachine.OpenSubKey(@"SOFTWARE\DraviVex",true);
+						regKey		= Registry.LocalMachine.CreateSubKey(@"SOFTWARE\DraviVex");
 						
 						// Check For New Keys
 						XmlNodeList regKeyNodes = FromCoreNode.SelectNodes("RegisteryKeys/Key");
@@ -408,6 +418,8 @@ namespace DraviVex.Update.Install
 						}
 					}
 
+					stoppedPath = null;
+
 					StartUpdateService();
 
 					StartSink(draviVexPath);
@@ -433,6 +445,13 @@ namespace DraviVex.Update.Install
 			{
 
 				Console.WriteLine("Error Occured:" + exc.Message);
+
+				if(stoppedPath != null)
+				{
+					StartUpdateService();
+
+					StartSink(stoppedPath);
+				}
 
 				return;
 			}
@@ -470,6 +489,8 @@ namespace DraviVex.Update.Install
 					try
 					{
 						draviVexAu.Stop();
+						// Files are replaced only once the service has let go of them.
+						draviVexAu.WaitForStatus(ServiceControllerStatus.Stopped, new TimeSpan(0, 0, 30));
 					}
 					catch(Exception exc)
 					{

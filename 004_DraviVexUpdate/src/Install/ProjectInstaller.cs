@@ -25,8 +25,10 @@ namespace DraviVex.Update.Install
 		{
 			base.Install(stateSaver);
 			
-			ServiceController sc = new ServiceController("DraviVex Automatic Updates");
-			sc.Start();
+			using (ServiceController sc = new ServiceController("DraviVex Automatic Updates"))
+			{
+				sc.Start();
+			}
 		}
 
 		public override void Commit(IDictionary savedState)
