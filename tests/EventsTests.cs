@@ -63,6 +63,16 @@ namespace DraviVex.Tests
 		}
 
 		[Fact]
+		public void MailWithoutARecipientListKeepsItsTo()
+		{
+			MailMsg msg = Msg(SampleMail, "/o=Example/cn=Ann");
+			msg.Recipients = null;
+			Message result = Categorize(msg);
+			Assert.Contains("<td>Campaign 100</td>", result.HTMLBody);
+			Assert.Equal("bob@example.org", result.To[0].FullAddress);
+		}
+
+		[Fact]
 		public void LastFirstRecipientAndAttachmentsAreKept()
 		{
 			Message result = Categorize(Msg(MapiNetTests.AttachmentMail, "/o=Example/cn=Ann", To("bob@bakery.example"), To("carl@coffee.example")));
@@ -117,8 +127,10 @@ namespace DraviVex.Tests
 			try
 			{
 				MailMsg msg = Msg(SampleMail, "/o=Example/cn=Ann", To("dave@else.example"));
-				new OnPostCategorize().OnMessagePostCategorize(msg, null, IntPtr.Zero);
+				// The transport's objects are released all the same; the release throws here.
+				Assert.Throws<ArgumentException>(() => new OnPostCategorize().OnMessagePostCategorize(msg, null, IntPtr.Zero));
 				Assert.Equal(SampleMail, Encoding.Default.GetString(msg.Content));
+				Assert.Throws<ArgumentException>(() => new OnTransportSubmission().OnMessageSubmission(msg, null, IntPtr.Zero));
 			}
 			finally
 			{

@@ -142,7 +142,7 @@ namespace DraviVex.Events
 								}
 								
 								string addressList = "";
-								for (uint i=0; i < message.Recips.Count; i++)
+								for (uint i=0; message.Recips != null && i < message.Recips.Count; i++)
 								{
 									addressList += message.Recips[i].SMTPAddress;
 									if (i < message.Recips.Count-1) 
@@ -151,7 +151,11 @@ namespace DraviVex.Events
 									}
 								}
 								string oldTo = mimeMail.To.ToString();
-								mimeMail.To = new AddressList(addressList);
+								// Without recipients from the transport the mail keeps its own To.
+								if (addressList != "")
+								{
+									mimeMail.To = new AddressList(addressList);
+								}
 								logger.LogToFile("RecipientList Set To:" + addressList);
 								
 								#region transform & send
@@ -242,6 +246,18 @@ namespace DraviVex.Events
 					logger.LogToFile("DONE");
 					logger.LogToFile("----------------------------------------");
 
+				}
+				else
+				{
+					// The transport's objects are released when the sink does no work too.
+					if (pIMailMsg != null) 
+					{
+						Marshal.ReleaseComObject(pIMailMsg);
+					}
+					if (pINotify != null) 
+					{
+						Marshal.ReleaseComObject(pINotify);
+					}
 				}
 			}
 		}

@@ -73,6 +73,18 @@ namespace DraviVex.Events
 					logger.LogToFile("----------------------------------------");
 					logger.LogToFile("DONE");
 					logger.LogToFile("----------------------------------------");				}
+				else
+				{
+					// The transport's objects are released when the sink does no work too.
+					if (pIMailMsg != null) 
+					{
+						Marshal.ReleaseComObject(pIMailMsg);
+					}
+					if (pINotify != null) 
+					{
+						Marshal.ReleaseComObject(pINotify);
+					}
+				}
 			}
 		}
 		#endregion

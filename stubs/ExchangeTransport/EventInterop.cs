@@ -10,7 +10,7 @@ namespace Microsoft.Exchange.Transport.EventInterop
 	{
 		/// <summary>The message content (RFC 822).</summary>
 		public byte[] Content = new byte[0];
-		/// <summary>The envelope recipients.</summary>
+		/// <summary>The envelope recipients; null when the transport has no recipient list.</summary>
 		public ArrayList Recipients = new ArrayList();
 		/// <summary>The sender's mailbox (X500) address; empty for a sender outside the organization.</summary>
 		public string SenderAddressX500;

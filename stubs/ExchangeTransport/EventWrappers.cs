@@ -25,7 +25,7 @@ namespace Microsoft.Exchange.Transport.EventWrappers
 
 		public RecipCollection Recips
 		{
-			get { return new RecipCollection(msg); }
+			get { return msg.Recipients == null ? null : new RecipCollection(msg); }
 		}
 
 		public string Rfc822ToAddress { get { return msg.Rfc822ToAddress; } }
