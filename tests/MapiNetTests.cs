@@ -97,6 +97,8 @@ namespace DraviVex.Tests
 			Message again = new Message(msg.ToString());
 			Assert.Equal("text", again.TextBody.Trim());
 			Assert.Equal("<b>html</b>", again.HTMLBody.Trim());
+			// An RFC 2822 date and time.
+			Assert.Matches(@"^[A-Z][a-z]{2}, \d{2} [A-Z][a-z]{2} \d{4} \d{2}:\d{2}:\d{2} [+-]\d{4}$", again.Fields["Date"].Value);
 		}
 
 		[Fact]

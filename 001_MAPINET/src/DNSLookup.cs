@@ -128,6 +128,7 @@ namespace MAPI.NET
 					Data = (DNS_PTR_DATA) Marshal.PtrToStructure(new IntPtr(ptr), typeof(DNS_PTR_DATA));
 					break;
 				case 13 :
+				case 16 :
 				case 19 :
 				case 20 :
 					Data = (DNS_TXT_DATA) Marshal.PtrToStructure(new IntPtr(ptr), typeof(DNS_TXT_DATA));

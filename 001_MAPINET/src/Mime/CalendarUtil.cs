@@ -179,10 +179,8 @@ namespace MAPI.NET.Mime
 						// enclosed attribute values.
 						if(newAttributeValue.IndexOf(":") > 0)
 						{
-							// The split indexes come from currentLine, not newAttributeValue. They
-							// match only when no text was carried over.
-							string attName = newAttributeValue.Substring(0, currentLine.IndexOf(":"));
-							string attValue = newAttributeValue.Substring(currentLine.IndexOf(":") + 1);
+							string attName = newAttributeValue.Substring(0, newAttributeValue.IndexOf(":"));
+							string attValue = newAttributeValue.Substring(newAttributeValue.IndexOf(":") + 1);
 							string parameter = null;
 							if(attName.IndexOf(";") > 0)
 							{

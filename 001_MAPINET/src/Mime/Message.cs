@@ -328,9 +328,9 @@ namespace MAPI.NET.Mime
 							if (child.IsContentType("text/plain") && !IsAttachment(child)) 
 							{
 								replaced = true;
-								// Plain parts found here are switched to 7-bit before writing,
-								// while new skeleton parts use quoted-printable.
-								child.ContentTransferEncoding = ContentTransferEncoding.SevenBit;
+								// Plain parts are written quoted-printable, as the text may hold
+								// characters or lines that 7-bit does not allow.
+								child.ContentTransferEncoding = ContentTransferEncoding.QuotedPrintable;
 								child.Body.WriteText(value);
 							}
 						}
@@ -350,7 +350,7 @@ namespace MAPI.NET.Mime
 						}
 
 						BodyPart newPart = new BodyPart();
-						newPart.ContentTransferEncoding = ContentTransferEncoding.SevenBit;
+						newPart.ContentTransferEncoding = ContentTransferEncoding.QuotedPrintable;
 						newPart.ContentType = "text/plain";
 						newPart.Charset = "US-ASCII";
 						newPart.Body.WriteText(value);
@@ -359,7 +359,7 @@ namespace MAPI.NET.Mime
 				}
 				else if (IsContentType("text/plain")) 
 				{
-					ContentTransferEncoding = ContentTransferEncoding.SevenBit;
+					ContentTransferEncoding = ContentTransferEncoding.QuotedPrintable;
 					body.WriteText(value);
 				}
 			}
@@ -616,29 +616,34 @@ namespace MAPI.NET.Mime
 
 				newPart.Fields["Content-Type"].Parameters["name"] = id.Replace("/", "%");
 
-				// The data is copied in 256-byte chunks. Read returns 0 at end of stream, and that
-				// ends the loop.
-				byte[] buffer = new Byte[256];
-
-				int read = iStream.Read(buffer, 0, 256);
-				
-				newPart.Body.Write(buffer, 0, read);
-
-				while (read > 0) 
+				try
 				{
-					read = iStream.Read(buffer, 0, 256);
+					// The data is copied in 256-byte chunks. Read returns 0 at end of stream, and that
+					// ends the loop.
+					byte[] buffer = new Byte[256];
+
+					int read = iStream.Read(buffer, 0, 256);
 					
 					newPart.Body.Write(buffer, 0, read);
-				}
 
-				// The HTTP response exists only for non-file URIs. It and the stream are closed
-				// only when the copy above completes without throwing.
-				if (httpWebResponse != null) 
-				{ 
-					httpWebResponse.Close(); 
+					while (read > 0) 
+					{
+						read = iStream.Read(buffer, 0, 256);
+						
+						newPart.Body.Write(buffer, 0, read);
+					}
 				}
+				finally
+				{
+					// The HTTP response exists only for non-file URIs. It and the stream are closed
+					// whether or not the copy completes.
+					if (httpWebResponse != null) 
+					{ 
+						httpWebResponse.Close(); 
+					}
 
-				iStream.Close();
+					iStream.Close();
+				}
 
 				if (!IsContentType("multipart/*")) 
 				{
@@ -860,7 +865,7 @@ namespace MAPI.NET.Mime
 
 			Subject = "";
 
-			Fields["Date"].Value = System.DateTime.Now.ToLongDateString();
+			Fields["Date"].Value = System.DateTime.UtcNow.ToString("ddd, dd MMM yyyy HH:mm:ss +0000", System.Globalization.CultureInfo.InvariantCulture);
 
 			Fields["MIME-Version"].Value = "1.0";
 

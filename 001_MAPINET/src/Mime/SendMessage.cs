@@ -30,8 +30,15 @@ namespace MAPI.NET.Mime
 
             string pickupDirectory="";
 
-            if(rootSvr.Properties["pickupdirectory"]!=null && rootSvr.Properties["pickupdirectory"].Count>0)
-                pickupDirectory=rootSvr.Properties["pickupdirectory"][0].ToString();
+            try
+            {
+                if(rootSvr.Properties["pickupdirectory"]!=null && rootSvr.Properties["pickupdirectory"].Count>0)
+                    pickupDirectory=rootSvr.Properties["pickupdirectory"][0].ToString();
+            }
+            finally
+            {
+                rootSvr.Dispose();
+            }
 
             if (pickupDirectory != "")
             {
