@@ -185,7 +185,7 @@ namespace MAPI.NET
 
 		#endregion
 
-		#region ScheduleManager creation functions
+		#region TNEF data
 		/// <summary>
 		/// Lengths are stored low byte first in 16 bits, so a 300-byte name is written as 0x2C,
 		/// 0x01; only the low 16 bits of a longer length survive.

@@ -14,7 +14,7 @@ namespace MAPI.NET
 		/// </summary>
 		/// <returns>Status code, 0 on success.</returns>
 		[DllImportAttribute("dnsapi.dll", EntryPoint="DnsQuery_A")]
- 			private static extern uint DnsQuery ([MarshalAs(UnmanagedType.LPStr)] string lpstrName, [MarshalAs(UnmanagedType.U2)] ushort wType,[MarshalAs(UnmanagedType.U4)] uint fOptions, [MarshalAs(UnmanagedType.U4)] uint  t1,ref uint prr, [MarshalAs(UnmanagedType.U4)] uint t3);
+ 			private static extern uint DnsQuery ([MarshalAs(UnmanagedType.LPStr)] string lpstrName, [MarshalAs(UnmanagedType.U2)] ushort wType,[MarshalAs(UnmanagedType.U4)] uint fOptions, [MarshalAs(UnmanagedType.U4)] uint pExtra,ref uint ppQueryResults, [MarshalAs(UnmanagedType.U4)] uint pReserved);
 
 		/// <summary>
 		/// dnsapi's DnsRecordListFree function, which frees the record list DnsQuery returned.

@@ -53,16 +53,16 @@ namespace MAPI.NET
 
 				// Bit 0x1000 marks a multi-valued type; it is stripped so the switches below see
 				// the base type.
-				bool isMultipleType = (type & 0x1000) != 0;
-				int multipleFlag = type & 0x1000;
-				type &= ~0x1000;
+				bool isMultipleType = (type & (int)MAPIPropertyType.MV_FLAG) != 0;
+				int multipleFlag = type & (int)MAPIPropertyType.MV_FLAG;
+				type &= ~(int)MAPIPropertyType.MV_FLAG;
 
 				switch( type )
 				{
-					case 0x1e: // String
-					case 0x1f: // Unicode string.
-					case 0x0d: // Embedded.
-					case 0x0102: // Binary Data.
+					case (int)MAPIPropertyType.PT_STRING:
+					case (int)MAPIPropertyType.PT_UNICODE_STRING:
+					case (int)MAPIPropertyType.PT_OBJECT:
+					case (int)MAPIPropertyType.PT_BINARY:
 						// Variable-length types always carry a value count, even when they hold a
 						// single value.
 						isMultipleType = true;
@@ -97,35 +97,35 @@ namespace MAPI.NET
 				{
 					switch (type)
 					{
-						case 0x01: // NULL
+						case (int)MAPIPropertyType.PT_NULL:
 							// NULL consumes no bytes and leaves the slot null.
 							values[j] = null;
 							break;
-						case 0x02: // SHORT
+						case (int)MAPIPropertyType.PT_SHORT:
 							values[j] = new MAPIValue((MAPIPropertyType)type, buffer, offset, 2);
 							offset +=2;
 							break;
-						case 0x03: // LONG
-						case 0x04: // FLOAT
-						case 0x0A: // ERROR
-						case 0x0B: // BOOLEAN
+						case (int)MAPIPropertyType.PT_INT:
+						case (int)MAPIPropertyType.PT_FLOAT:
+						case (int)MAPIPropertyType.PT_ERROR:
+						case (int)MAPIPropertyType.PT_BOOLEAN:
 							values[j] = new MAPIValue((MAPIPropertyType)type, buffer, offset, 4);
 							offset +=4;
 							break;
 						
-						case 0x05: // DOUBLE
-						case 0x06: // CURRENCY
-						case 0x07: // APPTIME
-						case 0x14: // LONGLONG
-						case 0x40: // SYSTIME
+						case (int)MAPIPropertyType.PT_DOUBLE:
+						case (int)MAPIPropertyType.PT_CURRENCY:
+						case (int)MAPIPropertyType.PT_APPTIME:
+						case (int)MAPIPropertyType.PT_LONGLONG:
+						case (int)MAPIPropertyType.PT_SYSTIME:
 							values[j] = new MAPIValue((MAPIPropertyType)type, buffer, offset, 8);
 							offset +=8;
 							break;
 						
-						case 0x0D: // EMBEDDED
-						case 0x1E: // STRING
-						case 0x1F: // UNICODESTRING
-						case 0x0102: // BINARY.
+						case (int)MAPIPropertyType.PT_OBJECT:
+						case (int)MAPIPropertyType.PT_STRING:
+						case (int)MAPIPropertyType.PT_UNICODE_STRING:
+						case (int)MAPIPropertyType.PT_BINARY:
 							int length = Utils.GetU32(buffer, offset);
 							offset +=4;
 							if (length < 0 || length > buffer.Length - offset)
@@ -143,7 +143,7 @@ namespace MAPI.NET
 							}
 							offset +=length;
 							break;
-						case 72: // CLSID
+						case (int)MAPIPropertyType.PT_CLSID:
 							// A CLSID is a 16-byte GUID.
 							values[j] = new MAPIValue((MAPIPropertyType)type, buffer, offset, 16);
 							offset +=16;

@@ -162,7 +162,7 @@ namespace MAPI.NET
 			{
 				if (item.MXServers.mailServerIPList.Contains( ser1 )) 
 				{
-					return item.MXServers[ser1].IP as IPAddress;
+					return item.MXServers[ser1].IP;
 				}
 			}
 			return null;

@@ -113,7 +113,7 @@ namespace MAPI.NET
 		/// Adds the file or http URL's content as an attachment that the HTML body refers to
 		/// by "cid:" and the given id.
 		/// </summary>
-		public object AddRelatatedAttachment(string url, string id, string username, string password, WebProxy proxy)
+		public object AddRelatedAttachment(string url, string id, string username, string password, WebProxy proxy)
 		{
 			Uri uri = new Uri(url);
 			byte[] data;

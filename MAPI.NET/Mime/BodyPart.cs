@@ -639,7 +639,7 @@ namespace MAPI.NET.Mime
 			string line = "";
 
 			// Byte count of the header lines read so far
-			int properties = 0;
+			int headerLength = 0;
 			
 			// Mime field marker for assigning subsequent parameter values to the correct field object
 			Field mimeFld = null;
@@ -647,7 +647,7 @@ namespace MAPI.NET.Mime
 			while((line = sr.ReadLine()) != null)
 			{
 				// Get new line count for parsing body part
-				properties += enc.GetByteCount(line + "\r\n");
+				headerLength += enc.GetByteCount(line + "\r\n");
 
 				// Empty line = we are at the start of the body part
 				if (line.Trim() == "")
@@ -736,10 +736,10 @@ namespace MAPI.NET.Mime
 			this.ReadFields();
 
 			// The rest of the data contained in the string should be the rest of the body - pass into next process
-			if (properties < buffer.Length)
+			if (headerLength < buffer.Length)
 			{
-				byte[] bPart = new byte[buffer.Length - properties];
-				Array.Copy(buffer, properties, bPart, 0, bPart.Length);
+				byte[] bPart = new byte[buffer.Length - headerLength];
+				Array.Copy(buffer, headerLength, bPart, 0, bPart.Length);
 				this.ParseBodyEncoded(bPart);
 			}
 		}
@@ -890,14 +890,14 @@ namespace MAPI.NET.Mime
 		protected TNEFMessage CreateTNEFMessage(out string tnefCorrelationKey)
 		{
 			TNEFMessage objTNEF = new TNEFMessage();
-			TNEFAttribute attr = new TNEFAttribute(AttributeLevel.LVL_MESSAGE, AttributeType.atpDword, AttributeID.attTnefVersion, (long)0x10000);
+			TNEFAttribute attr = new TNEFAttribute(AttributeLevel.LVL_MESSAGE, AttributeType.atpDword, AttributeID.attTnefVersion, TNEFConstants.TNEF_VERSION);
 			objTNEF.AddAttribute(attr);
 			
 			byte[] bOemCp = Utils.GetBytesFromHex("E404000000000000", out int intTemp);
 			attr = new TNEFAttribute(AttributeLevel.LVL_MESSAGE, AttributeType.atpByte, AttributeID.attOemCodepage, bOemCp);
 			objTNEF.AddAttribute(attr);
 			
-			attr = new TNEFAttribute(AttributeLevel.LVL_MESSAGE, AttributeType.atpShort, AttributeID.attPriority, 0x0002);
+			attr = new TNEFAttribute(AttributeLevel.LVL_MESSAGE, AttributeType.atpShort, AttributeID.attPriority, (int)TNEFMessagePriority.prioNorm);
 			objTNEF.AddAttribute(attr);
 			
 			attr = new TNEFAttribute(AttributeLevel.LVL_MESSAGE, AttributeType.atpDate, AttributeID.attDateSent, DateTime.MinValue);

@@ -199,8 +199,8 @@ namespace MAPI.NET.Mime
 		public void WriteEncoded(byte[] encodedBuffer, int offset, int count)
 		{
 			// Copies count bytes starting at offset.
-			byte[] looseEnds = new byte[ count ];
-			System.Array.Copy( encodedBuffer, offset, looseEnds, 0, looseEnds.Length );
+			byte[] encodedData = new byte[ count ];
+			System.Array.Copy( encodedBuffer, offset, encodedData, 0, encodedData.Length );
 			
 			byte[] temp;
 
@@ -208,15 +208,15 @@ namespace MAPI.NET.Mime
 			{
 				case ContentTransferEncoding.Base64:
 					Mime.ContentEncodings.Base64 encoding64 = new ContentEncodings.Base64( contentType );
-					temp = encoding64.Decode( looseEnds );
+					temp = encoding64.Decode( encodedData );
 					break;
 				case ContentTransferEncoding.QuotedPrintable:
 					Mime.ContentEncodings.QuotedPrintable encodingQuoted = new ContentEncodings.QuotedPrintable( contentType );
-					temp = encodingQuoted.Decode( looseEnds );
+					temp = encodingQuoted.Decode( encodedData );
 					break;
 				case ContentTransferEncoding.Binary:
 				default:
-					temp = looseEnds;
+					temp = encodedData;
 					break;
 			}
 

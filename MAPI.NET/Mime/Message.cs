@@ -736,7 +736,7 @@ namespace MAPI.NET.Mime
 			{
 				TNEFMessage tnefMessage = GetTNEFMessage();
 
-				object attachment = tnefMessage.AddRelatatedAttachment(url, id, username, password, proxy);
+				object attachment = tnefMessage.AddRelatedAttachment(url, id, username, password, proxy);
 
 				SaveTNEFMessage(tnefMessage);
 

@@ -235,7 +235,7 @@ namespace MAPI.NET.Mime.ContentEncodings
 		public string GetEncodedBody(string unencodedString)
 		{
 			string body = this.Encode(unencodedString);
-			body = Utils.FormatQuotedPrintabe(body);
+			body = Utils.FormatQuotedPrintable(body);
 			return body;
 		}
 
@@ -247,7 +247,7 @@ namespace MAPI.NET.Mime.ContentEncodings
 		public string GetEncodedBody(byte[] unencodedBuffer)
 		{
 			string body = Encoding.Default.GetString(this.Encode(unencodedBuffer));
-			body = Utils.FormatQuotedPrintabe(body);
+			body = Utils.FormatQuotedPrintable(body);
 			return body;
 		}
 
