@@ -230,10 +230,9 @@ namespace DraviVex.Core
 											}
 											catch{}
 
-											string tempInnerHTML1 = tdElement.innerHTML;
-											tdElement.parentElement.parentElement.parentElement.outerHTML = tempInnerHTML1;
+											tdElement.parentElement.parentElement.parentElement.outerHTML = tdElement.innerHTML;
 
-											StripUnusedEmeded(doc, ref message, logger);
+											StripUnusedEmbedded(doc, ref message, logger);
 											break;
 										}
 										catch
@@ -246,7 +245,7 @@ namespace DraviVex.Core
 							inputXml = doc.body.innerHTML;
 						}
 
-						string IMessageXML =
+						string messageXml =
 							"<MailMessage CampaignID=\"" + 
 							messageTemplate.CampaignID + 
 							"\"><![CDATA[" +
@@ -259,27 +258,27 @@ namespace DraviVex.Core
 
 						if (headerLoc>=0)
 						{
-							string impInputXml = inputXml.Substring(0, headerLoc);
+							string inputXmlBeforeHeader = inputXml.Substring(0, headerLoc);
 							outlookHeader = inputXml.Substring(headerLoc);
 
-							IMessageXML =
+							messageXml =
 								"<MailMessage CampaignID=\"" + 
 								messageTemplate.CampaignID + 
 								"\"><![CDATA[" +
-								impInputXml.Replace("]]>", "]]]]><![CDATA[>") + 
+								inputXmlBeforeHeader.Replace("]]>", "]]]]><![CDATA[>") + 
 								"]]></MailMessage>";
 						}
 							
 						XmlDocument inputDoc = new XmlDocument();
 					
-						inputDoc.LoadXml(IMessageXML);
+						inputDoc.LoadXml(messageXml);
 						try
 						{
 							lock (messageTemplate.XslTransform)
 							{
 								StringWriter swOut = new StringWriter();
 
-								messageTemplate.XslTransform.Transform((XPathNavigator)inputDoc.CreateNavigator(), null, swOut, null);
+								messageTemplate.XslTransform.Transform(inputDoc.CreateNavigator(), null, swOut, null);
 
 								html = swOut.ToString();
 								IHTMLDocument2 htmlDoc = (IHTMLDocument2)new HTMLDocumentClass();
@@ -309,9 +308,7 @@ namespace DraviVex.Core
 								string s = htmlDoc.body.innerHTML;
 								doc.body.innerHTML = "";
 
-								string outterHtml = GetOuterHTML(doc);
-
-								html = outterHtml.Replace(">&nbsp;<", ">" + s + "<");
+								html = GetOuterHTML(doc).Replace(">&nbsp;<", ">" + s + "<");
 								html = HTMLEncoding.FixEntitiesHTML(html);
 
 								doc = null;
@@ -431,7 +428,7 @@ namespace DraviVex.Core
 			}
 		}
 
-		private static void StripUnusedEmeded(IHTMLDocument2 htmlDoc, ref MAPI.NET.Mime.Message message, DebugLogger logger)
+		private static void StripUnusedEmbedded(IHTMLDocument2 htmlDoc, ref MAPI.NET.Mime.Message message, DebugLogger logger)
 		{
 			if (logger != null)
 			{
@@ -916,7 +913,7 @@ namespace DraviVex.Core
 					{
 						StringWriter swOut = new StringWriter();
 
-						messageTemplate.XslTransform.Transform((XPathNavigator)inputDoc.CreateNavigator(), null, swOut, null);
+						messageTemplate.XslTransform.Transform(inputDoc.CreateNavigator(), null, swOut, null);
 
 						htmlData = swOut.ToString();
 						IHTMLDocument2 newDoc = (IHTMLDocument2)new HTMLDocumentClass();
@@ -926,10 +923,10 @@ namespace DraviVex.Core
 						newDoc.close();
 						newDoc.body.setAttribute("istemplatized","1",0);
 
-						IHTMLElement trueBodyElement = (IHTMLElement)((IHTMLElementCollection)((IHTMLElementCollection)newDoc.body.parentElement.all).tags("head")).item(null, 0);
-						foreach (IHTMLElement bChildElement in (IHTMLElementCollection)((IHTMLElementCollection)doc.body.parentElement.all).tags("head"))
+						IHTMLElement headElement = (IHTMLElement)((IHTMLElementCollection)((IHTMLElementCollection)newDoc.body.parentElement.all).tags("head")).item(null, 0);
+						foreach (IHTMLElement oldHeadElement in (IHTMLElementCollection)((IHTMLElementCollection)doc.body.parentElement.all).tags("head"))
 						{
-							trueBodyElement.innerHTML = bChildElement.innerHTML + trueBodyElement.innerHTML;
+							headElement.innerHTML = oldHeadElement.innerHTML + headElement.innerHTML;
 						}
 
 						htmlData = GetOuterHTML(newDoc);
@@ -960,16 +957,13 @@ namespace DraviVex.Core
 
 		private static string GetOuterHTML(IHTMLDocument2 document)
 		{
-			string outterHtml = "";
 			IHTMLElement bodyChild = document.body.parentElement;
 			while ((bodyChild.parentElement != null) &&
 				(bodyChild.tagName != "html"))
 			{
 				bodyChild = bodyChild.parentElement;
 			}
-			outterHtml = bodyChild.outerHTML;
-
-			return outterHtml;
+			return bodyChild.outerHTML;
 		}
 	}
 }

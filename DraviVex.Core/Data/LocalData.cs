@@ -26,7 +26,7 @@ namespace DraviVex.Core.Data
 		private static System.Timers.Timer timer  = new System.Timers.Timer();
 		private static DateTime lastReload = DateTime.MinValue;
 		private static bool initialized = false;
-		private static bool hasLoggedDeError = false;
+		private static bool hasLoggedDeactivation = false;
 			
 		private string localDataTreeFolder = null;
 		private static LocalData current = null;
@@ -642,7 +642,7 @@ namespace DraviVex.Core.Data
 					clearedData = true;
 				}
 
-				if(!hasLoggedDeError)
+				if(!hasLoggedDeactivation)
 				{
 					debugLog.LogToFile("<-- UPDATE DATA ERROR -->");
 					debugLog.LogToFile("\t" + e.Message);
@@ -667,7 +667,7 @@ namespace DraviVex.Core.Data
 					log.WriteEntry(msgTxt,EventLogEntryType.Error,1);
 					if(clearedData)
 					{
-						hasLoggedDeError = true;
+						hasLoggedDeactivation = true;
 					}
 				}
 				try
@@ -724,7 +724,7 @@ namespace DraviVex.Core.Data
 					clearedData = true;
 				}
 
-				if(!hasLoggedDeError)
+				if(!hasLoggedDeactivation)
 				{
 					debugLog.LogToFile("<-- UPDATE SERVER ERROR -->");
 					debugLog.LogToFile("\t" + e.Message);
@@ -743,7 +743,7 @@ namespace DraviVex.Core.Data
 					log.WriteEntry(msgTxt,EventLogEntryType.Error,1);
 					if(clearedData)
 					{
-						hasLoggedDeError = true;
+						hasLoggedDeactivation = true;
 					}
 				}
 			}
@@ -762,8 +762,8 @@ namespace DraviVex.Core.Data
 				try
 				{        
 					string hostName = Dns.GetHostByName(Dns.GetHostName()).HostName;
-					string senseyDomain = hostName.Substring(hostName.IndexOf(".")+1);
-					string adminEmail = "SensyCheck@" + senseyDomain;
+					string hostDomain = hostName.Substring(hostName.IndexOf(".")+1);
+					string adminEmail = "SensyCheck@" + hostDomain;
 					RegistryKey hmKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\DraviVex",false);
 					sessionSettings.dataTimer = Convert.ToInt32(hmKey.GetValue("DataTimer",2));
 					sessionSettings.dataWS = hmKey.GetValue("DataWS","http://localhost/DraviVex/Data/DataTransfer.asmx").ToString();
@@ -791,7 +791,7 @@ namespace DraviVex.Core.Data
 					sessionSettings.updateHour = Convert.ToInt32(hmKey.GetValue("UpdateHour",0));
 
 					sessionSettings.adEnabled = Convert.ToBoolean(hmKey.GetValue("ADEnabled",true));
-					sessionSettings.adServer = (string)hmKey.GetValue("ActiveDirectory","LDAP://" + senseyDomain);
+					sessionSettings.adServer = (string)hmKey.GetValue("ActiveDirectory","LDAP://" + hostDomain);
 					sessionSettings.imageCachePath = (string)hmKey.GetValue("ImageCachePath",Environment.GetFolderPath(Environment.SpecialFolder.InternetCache));
 
 					if(sessionSettings.reloadHours > 48)

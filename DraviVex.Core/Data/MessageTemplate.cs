@@ -161,7 +161,7 @@ namespace DraviVex.Core.Data
 					xslTransform = new XslTransform();
 					// Null resolver and evidence load the stylesheet without resolving external
 					// imports or includes.
-					xslTransform.Load(xpathDoc,(XmlResolver)null,(Evidence)null);
+					xslTransform.Load(xpathDoc,null,null);
 				}
 				return xslTransform;
 			}
