@@ -24,16 +24,13 @@ namespace DraviVex.Events
 			InitializeComponent();
 		}
 
-		#region FINISHED
-
 		public override void Install(IDictionary stateSaver)
 		{
 			base.Install( stateSaver );
 
 			// retrieve installation path in registry
 			// and call .NET Framework Registration Tool
-			RegistryKey HKLM = Registry.LocalMachine;
-			RegistryKey netFramework = HKLM.OpenSubKey(@"SOFTWARE\Microsoft\.NETFramework", false);
+			RegistryKey netFramework = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\.NETFramework", false);
 			string dotNetPath = netFramework.GetValue( "InstallRoot", Environment.GetEnvironmentVariable("WINDIR")+@"\Microsoft.NET\Framework" ).ToString();
 			dotNetPath += @"v1.1.4322\";
 			netFramework.Close();
@@ -76,8 +73,7 @@ namespace DraviVex.Events
 			
 			// retrieve installation path in registry
 			// and call .NET Framework Registration Utility to unregister COM
-			RegistryKey HKLM = Registry.LocalMachine;
-			RegistryKey netFramework = HKLM.OpenSubKey(@"SOFTWARE\Microsoft\.NETFramework", false);
+			RegistryKey netFramework = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\.NETFramework", false);
 			string dotNetPath = netFramework.GetValue( "InstallRoot", Environment.GetEnvironmentVariable("WINDIR")+@"\Microsoft.NET\Framework" ).ToString();
 			dotNetPath += @"v1.1.4322\";
 			netFramework.Close();
@@ -123,8 +119,7 @@ namespace DraviVex.Events
 			
 			// retrieve installation path in registry
 			// and call .NET Framework Registration Utility to unregister COM
-			RegistryKey HKLM = Registry.LocalMachine;
-			RegistryKey netFramework = HKLM.OpenSubKey(@"SOFTWARE\Microsoft\.NETFramework", false);
+			RegistryKey netFramework = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\.NETFramework", false);
 			string dotNetPath = netFramework.GetValue( "InstallRoot", Environment.GetEnvironmentVariable("WINDIR")+@"\Microsoft.NET\Framework" ).ToString();
 			dotNetPath += @"v1.1.4322\";
 			netFramework.Close();
@@ -154,8 +149,6 @@ namespace DraviVex.Events
 			}
 			catch{}
 		}
-
-		#endregion
 
 		/// <summary>
 		/// Clean up any resources being used.

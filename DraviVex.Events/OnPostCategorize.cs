@@ -24,7 +24,7 @@ namespace DraviVex.Events
 
 		public void OnMessagePostCategorize(MailMsg pIMailMsg, IMailTransportNotify pINotify, IntPtr pvNotifyContext)
 		{
-			lock (DraviVex.Core.Data.LocalData.Current as object)
+			lock (DraviVex.Core.Data.LocalData.Current)
 			{
 				DraviVex.Core.Data.LocalData.Current.LoadSettings();
 				if (DraviVex.Core.Data.LocalData.SessionSettings.enabled)

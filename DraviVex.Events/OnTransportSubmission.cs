@@ -23,7 +23,7 @@ namespace DraviVex.Events
 
 		public void OnMessageSubmission(MailMsg pIMailMsg, IMailTransportNotify pINotify, IntPtr pvNotifyContext)
 		{
-			lock (DraviVex.Core.Data.LocalData.Current as object)
+			lock (DraviVex.Core.Data.LocalData.Current)
 			{
 				DraviVex.Core.Data.LocalData.Current.LoadSettings();
 				if (DraviVex.Core.Data.LocalData.SessionSettings.enabled)
