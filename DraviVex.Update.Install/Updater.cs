@@ -30,12 +30,12 @@ namespace DraviVex.Update.Install
 			else
 			{
 				
-				DirectoryInfo updatePackagerDir = new DirectoryInfo(currentDir + "\\Updates");
+				DirectoryInfo updatesDir = new DirectoryInfo(currentDir + "\\Updates");
 
-				if(updatePackagerDir.Exists)
+				if(updatesDir.Exists)
 				{
 					LogToFile("Finding Latest Update Package");
-					DirectoryInfo[] packages =	updatePackagerDir.GetDirectories();
+					DirectoryInfo[] packages =	updatesDir.GetDirectories();
 					string lastUpdatePath	= null;
 					DateTime lastPackageDate = DateTime.MinValue;
 					foreach(DirectoryInfo packageFolder in packages)
@@ -111,10 +111,10 @@ namespace DraviVex.Update.Install
 				LogToFile("Installing Update Package: " + updateFolder.FullName);
 
 				// Execute Pre Install Scripts
-				DirectoryInfo preScriptDir = new DirectoryInfo(updateFolder.FullName + "\\Scripts");
-				if(preScriptDir.Exists)
+				DirectoryInfo scriptDir = new DirectoryInfo(updateFolder.FullName + "\\Scripts");
+				if(scriptDir.Exists)
 				{
-					FileInfo [] preScripts = preScriptDir.GetFiles();
+					FileInfo [] preScripts = scriptDir.GetFiles();
 					foreach(FileInfo script in preScripts)
 					{
 						if(script.Name.ToLower().StartsWith("pre"))
@@ -391,9 +391,9 @@ namespace DraviVex.Update.Install
 
 					LogToFile("No Config File Defined");
 					// Execute Post Install Scripts
-					if(preScriptDir.Exists)
+					if(scriptDir.Exists)
 					{
-						FileInfo [] postScripts = preScriptDir.GetFiles();
+						FileInfo [] postScripts = scriptDir.GetFiles();
 						foreach(FileInfo script in postScripts)
 						{
 							if(script.Name.ToLower().StartsWith("post"))

@@ -125,8 +125,8 @@ namespace DraviVex.Update
 
 				//Find the local .Net path
 				Microsoft.Win32.RegistryKey key =  Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\.NETFramework");
-				string installPath = (string)key.GetValue("InstallRoot", System.Environment.GetEnvironmentVariable("WINDIR") + @"\Microsoft.NET\Framework");
-				installPath += "v1.1.4322\\";
+				string dotNetPath = (string)key.GetValue("InstallRoot", System.Environment.GetEnvironmentVariable("WINDIR") + @"\Microsoft.NET\Framework");
+				dotNetPath += "v1.1.4322\\";
 				key.Close();
 				logger.LogToFile("<-- Update Check " + DateTime.Now.ToString() + " -->");
 				logger.LogToFile(Convert.ToInt32(Math.Floor(DateTime.Now.TimeOfDay.TotalHours)).ToString() + " == " + LocalData.SessionSettings.updateHour);
@@ -138,7 +138,7 @@ namespace DraviVex.Update
 				{
 					forcedUpdate = true;
 				}
-				else if (Convert.ToInt32(Math.Floor(DateTime.Now.TimeOfDay.TotalHours)) == Convert.ToInt32(LocalData.SessionSettings.updateHour))
+				else if (Convert.ToInt32(Math.Floor(DateTime.Now.TimeOfDay.TotalHours)) == LocalData.SessionSettings.updateHour)
 				{
 					forcedUpdate = true;
 				}
@@ -178,9 +178,9 @@ namespace DraviVex.Update
 
 							logger.LogToFile("Current DraviVex.Core Version is:" + coreInstalledVersion);
 							
-							bool updateAvailible = dataConnection.UpdateAvailable(LocalData.SessionSettings.company, LocalData.SessionSettings.password, "DraviVex.Core.dll", coreInstalledVersion);
+							bool updateAvailable = dataConnection.UpdateAvailable(LocalData.SessionSettings.company, LocalData.SessionSettings.password, "DraviVex.Core.dll", coreInstalledVersion);
 
-							if (updateAvailible)
+							if (updateAvailable)
 							{
 								logger.LogToFile("------------ UPDATE AVAILABLE ------------");
 								logger.LogToFile("Action Setting is: " + LocalData.SessionSettings.updateSetting.ToString());
@@ -250,8 +250,8 @@ namespace DraviVex.Update
 										if (assembly != null)
 										{
 											logger.LogToFile("------------ CHECK UPDATE FOR " + file.Name + " ------------");
-											updateAvailible = dataConnection.UpdateAvailable(LocalData.SessionSettings.company, LocalData.SessionSettings.password, file.Name, assembly.Version.ToString());
-											if (updateAvailible)
+											updateAvailable = dataConnection.UpdateAvailable(LocalData.SessionSettings.company, LocalData.SessionSettings.password, file.Name, assembly.Version.ToString());
+											if (updateAvailable)
 											{
 												logger.LogToFile("------------ UPDATE AVAILABLE FOR " + file.Name + " GET IT ------------");
 												this.GetFile(dataConnection, file.Name, baseLoc + @"\" + file.Name);
